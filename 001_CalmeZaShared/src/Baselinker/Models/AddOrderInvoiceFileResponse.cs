@@ -1,0 +1,11 @@
+using System.Text.Json.Serialization;
+
+namespace CalmeZa.Shared.Baselinker.Models
+{
+    /// <summary>
+    /// Carries only the common status fields.
+    /// </summary>
+    public class AddOrderInvoiceFileResponse : BaselinkerResponseStatusBase
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace FenteBex.Guard
+{
+    public partial class App : Application
+    {
+    }
+}
