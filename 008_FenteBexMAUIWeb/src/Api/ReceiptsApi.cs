@@ -373,6 +373,7 @@ public static class ReceiptsApi
 		// chroniących przed podwójnym paragonem.
 		ReceiptIssueResult result = await issuing.IssueAsync(receipt, new ReceiptIssueOptions(
 			PrinterOverride: printerOverride,
+			EnsureEReceiptListener: true,
 			Logger: log,
 			LogPrefix: "ReceiptsApi",
 			ErrorId: ctx.TraceIdentifier),
