@@ -70,7 +70,7 @@ public static class EReceiptInfo
     }
 
     /// <summary>
-    /// Końcowa kwota dokumentu: <c>dokument.paragon.podsum.sumaBrutto</c> (w groszach) z JWS
+    /// Końcowa kwota dokumentu: <c>dokument.paragon.podsum.sumaBrutto</c> (w tysięcznych złotego) z JWS
     /// w polu <c>data</c>, <c>JWS</c> lub <c>eparagon[].JWS</c>. Brak kwoty w odpowiedzi zwraca
     /// <see langword="false"/>.
     /// </summary>
@@ -93,10 +93,10 @@ public static class EReceiptInfo
 
             foreach (var candidate in FindJwsCandidates(root))
             {
-                if (TryGetSumaBruttoFromJws(candidate, out var grosze))
+                if (TryGetSumaBruttoFromJws(candidate, out var thousandths))
                 {
-                    // sumaBrutto is in grosze, so 12345 becomes 123.45.
-                    total = grosze / 100m;
+                    // sumaBrutto is in thousandths of a złoty, so 123450 becomes 123.45.
+                    total = thousandths / 1000m;
                     return true;
                 }
             }
@@ -185,12 +185,12 @@ public static class EReceiptInfo
     public static bool TryGetFiscalTotalFromJws(string jws, out decimal total)
     {
         total = 0m;
-        if (string.IsNullOrWhiteSpace(jws) || !TryGetSumaBruttoFromJws(jws, out var grosze))
+        if (string.IsNullOrWhiteSpace(jws) || !TryGetSumaBruttoFromJws(jws, out var thousandths))
         {
             return false;
         }
 
-        total = grosze / 100m;
+        total = thousandths / 1000m;
         return true;
     }
 
@@ -202,12 +202,12 @@ public static class EReceiptInfo
     }
 
     /// <summary>
-    /// Końcowa kwota brutto dokumentu z tokena JWS w groszach:
+    /// Końcowa kwota brutto dokumentu z tokena JWS w tysięcznych złotego:
     /// <c>dokument.paragon.podsum.sumaBrutto</c>.
     /// </summary>
-    private static bool TryGetSumaBruttoFromJws(string jws, out long grosze)
+    private static bool TryGetSumaBruttoFromJws(string jws, out long thousandths)
     {
-        grosze = 0;
+        thousandths = 0;
         if (string.IsNullOrWhiteSpace(jws))
         {
             return false;
@@ -238,7 +238,7 @@ public static class EReceiptInfo
             if (sumaBrutto.ValueKind == JsonValueKind.Number)
             {
                 // A fractional or out-of-range number gives false instead of being rounded.
-                return sumaBrutto.TryGetInt64(out grosze);
+                return sumaBrutto.TryGetInt64(out thousandths);
             }
 
             if (sumaBrutto.ValueKind == JsonValueKind.String)
@@ -246,14 +246,14 @@ public static class EReceiptInfo
                 // Only an optional sign and digits are allowed, so a negative total in text form
                 // is accepted as is.
                 return long.TryParse(sumaBrutto.GetString(), System.Globalization.NumberStyles.AllowLeadingSign,
-                    System.Globalization.CultureInfo.InvariantCulture, out grosze);
+                    System.Globalization.CultureInfo.InvariantCulture, out thousandths);
             }
 
             return false;
         }
         catch (JsonException)
         {
-            grosze = 0;
+            thousandths = 0;
             return false;
         }
     }

@@ -68,7 +68,18 @@ public sealed class ElzabHandler(PrinterState s) : IProtocolHandler
     {
         switch (cmd)
         {
-            case "ySR": return p.GetValueOrDefault('R') == "1" ? ["A" + (s.Open != null ? 1 : 0), "B0", "C0", "D0"] : ["A0"];
+            case "ySR":
+                return p.GetValueOrDefault('R') switch
+                {
+                    "1" => ["A" + (s.Open != null ? 1 : 0), "B0", "C0", "D0"],
+                    // Stan pamięci e-dokumentów: A transakcja otwarta, B liczba e-dokumentów jeszcze nieprzyjętych przez serwer.
+                    "2" => ["A" + (s.Open != null ? 1 : 0), "B" + s.EDocuments.Count(d => d.Delivered != true)],
+                    _ => ["A0"],
+                };
+            case "SQR":
+                if (p.GetValueOrDefault('A') != "6") throw new PrinterException(Fault.BadCommand);
+                // Doby z e-dokumentami: „doba/numer ostatniego paragonu” rozdzielone RS.
+                return ["A" + string.Join(RS, s.EDocuments.GroupBy(d => d.Day).OrderBy(g => g.Key).Select(g => g.Key + "/" + g.Max(d => d.NoInDay)))];
             case "FNR": return ["A" + s.ReceiptNoInDay, "B" + s.NextReportNo, "C" + (s.NextReportNo - 1)];
             case "SER": return ["A" + s.UniqueNo];
             case "LPC": return ["A40"];
@@ -90,7 +101,8 @@ public sealed class ElzabHandler(PrinterState s) : IProtocolHandler
             case "dJR":
                 var doc = s.EDocuments.FirstOrDefault(d => d.NoInDay == int.Parse(p['A'], Inv) && d.Day == int.Parse(p['B'], Inv))
                     ?? throw new PrinterException(Fault.NoDocument);
-                return ["A" + doc.Idz, "B" + doc.Jws];
+                // C: stan wysyłki — 0 w toku, 1 przyjęty przez serwer, 3 niewysłany.
+                return ["A" + doc.Idz, "B" + doc.Jws, "C" + (doc.Delivered switch { null => 0, true => 1, false => 3 })];
             case "XCR":
                 var code = p.GetValueOrDefault('A') ?? "";
                 return ["A" + (Texts.TryGetValue(code, out var text) ? text : "Błąd " + code)];

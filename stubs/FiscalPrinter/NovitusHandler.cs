@@ -9,10 +9,12 @@ namespace FiscalPrinterStandIn;
 
 public sealed class NovitusHandler(PrinterState s) : IProtocolHandler
 {
-    private static readonly Regex Parts = new(@"^(?<ps>[0-9;]*)(?<cmd>@EPAR|@EPNG|\?EPAR|\?EDB|!EDB|\?if|!if|\^c|\$[a-zA-Z]|#[a-zA-Z])(?<data>.*)$", RegexOptions.Singleline);
+    private static readonly Regex Parts = new(@"^(?<ps>[0-9;]*)(?<cmd>@EPAR|@EPNG|@PMI|\?EPAR|\?EDB|!EDB|\?if|!if|\^c|\$[a-zA-Z]|#[a-zA-Z])(?<data>.*)$", RegexOptions.Singleline);
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
     private string _lastError = "0";
     private string _mode = "2";
+    /// <summary>Numer pamięci dokumentów (jedna pamięć chroniona).</summary>
+    private const int MemoryNo = 1;
 
     private static string Code(Fault f) => f switch
     {
@@ -25,7 +27,9 @@ public sealed class NovitusHandler(PrinterState s) : IProtocolHandler
         Fault.NoLines => "23",
         Fault.NoReport => "1025",
         Fault.DailyReportRequired => "1116",
-        Fault.IdzPending => "1002",
+        Fault.IdzPending => "1031",
+        Fault.BadCommand => "1022",
+        Fault.NoDocument => "1046",
         _ => "4",
     };
 
@@ -50,7 +54,7 @@ public sealed class NovitusHandler(PrinterState s) : IProtocolHandler
         var m = Parts.Match(body);
         string cmd = m.Success ? m.Groups["cmd"].Value : "?";
         string ps = m.Groups["ps"].Value, data = m.Groups["data"].Value;
-        bool query = cmd is "#n" or "#v" or "#c" or "#s" or "?EPAR" or "?EDB" or "?if" or "@EPNG" || cmd == "^c" && ps == "0";
+        bool query = cmd is "#n" or "#v" or "#c" or "#s" or "?EPAR" or "?EDB" or "?if" or "@EPNG" or "@PMI" || cmd == "^c" && ps == "0";
         if (cmd == "#e")
             return Reply("1#E" + _lastError);
         _lastError = "0";
@@ -105,15 +109,26 @@ public sealed class NovitusHandler(PrinterState s) : IProtocolHandler
                 s.EReceiptServer = data.Length > f[0].Length ? data[(f[0].Length + 1)..].TrimEnd('\r') : "";
                 return null;
             case "?EPAR": return $"{_mode}/{s.EReceiptServer}\r";
-            case "@EPNG": return "0/200/0/";
+            case "@EPNG":
+                // Próba połączenia z ustawionym serwerem: bez odpowiedzi HTTP — błąd połączenia (7).
+                int http = s.TestEReceiptServer();
+                return http == 0 ? "//7/" : $"0/{http}/0/";
             case "^c" when ps == "0": return s.CodePage;
             case "^c": s.CodePage = f[0]; return null;
             case "#r": s.DailyReport(); return null;
             case "#s":
                 var n = ps.Split(';');
+                // 210: pamięć dokumentów (numer;nazwa) i numer najnowszego JPK.
+                if (n[0] == "210") return $"{MemoryNo};{s.UniqueNo}.{MemoryNo}\r{s.EDocuments.Count}\r";
                 if (n[0] != "101") throw new PrinterException(Fault.BadCommand);
                 if (n.Length == 1 && s.Reports.Count == 0) return "";
                 return Report(n.Length > 1 ? s.Report(int.Parse(n[1], Inv)) : s.Reports[^1]);
+            case "@PMI":
+                // 1 — pierwszy dokument o numerze JPK nie mniejszym, 0 — nie większym od podanego.
+                long from = long.Parse(f[0], Inv);
+                long at = ps == "1" ? Math.Max(from, 1) - 1 : Math.Min(from, s.EDocuments.Count) - 1;
+                if (at < 0 || at >= s.EDocuments.Count) throw new PrinterException(Fault.NoDocument);
+                return Record(s.EDocuments[(int)at], (int)at);
             case "?if": return $"{(s.Dhcp ? 1 : 0)}/{string.Join('/', s.Network)}/";
             case "!if": s.Dhcp = f[0] == "1"; s.Network = f[1..6]; return null;
             case "?EDB": return (s.PaperDailyReport ? "1" : "0") + "/";
@@ -121,6 +136,13 @@ public sealed class NovitusHandler(PrinterState s) : IProtocolHandler
             default: throw new PrinterException(Fault.BadCommand);
         }
     }
+
+    /// <summary>
+    /// Rekord pamięci: status (stan wysyłki: 0 w toku, 1 przyjęty, 3 nie wysłany) /
+    /// typ 1 (paragon) / rozmiar / pozycja / numer JPK, wiersz nabywcy (pusty) i JWS.
+    /// </summary>
+    private static string Record(EDocument d, int position) =>
+        $"@PMD{d.Delivered switch { true => 1, false => 3, null => 0 }}/1/{d.Jws.Length}/{position}/{position + 1}\r\r{d.Jws}";
 
     /// <summary>Raport dobowy: numer unikatowy, data, linia sum (numer/A..G/suma/paragony/anulowane/stawki/waluta), zakres sprzedaży.</summary>
     private string Report(DailyReport r) =>

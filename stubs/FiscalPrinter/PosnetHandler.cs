@@ -12,19 +12,22 @@ public sealed class PosnetHandler(PrinterState s, Func<int> port) : IProtocolHan
 
     private static string Code(Fault f) => f switch
     {
-        Fault.NoTransaction => "400",
-        Fault.TransactionOpen => "401",
-        Fault.BadVat => "382",
-        Fault.Blocked => "385",
-        Fault.BadTotal => "386",
-        Fault.BadDiscount => "387",
-        Fault.NoLines => "388",
+        Fault.NoTransaction => "2005",
+        Fault.TransactionOpen => "2038",
+        Fault.BadVat => "2000",
+        Fault.Blocked => "2106",
+        Fault.BadTotal => "2008",
+        Fault.BadDiscount => "2601",
+        Fault.NoLines => "1992",
         Fault.NoReport => "384",
         Fault.IdzPending => "4258",
         Fault.DailyReportRequired => "383",
         Fault.NoDocument => "1016",
         _ => "1",
     };
+
+    /// <summary>Stan wysyłki e-dokumentu: 0 = nieprzesłany (w toku), 1 = przesłany, 3 = nie przesłany.</summary>
+    private static string Sent(EDocument d) => d.Delivered switch { null => "0", true => "1", false => "3" };
 
     public static ushort Crc(byte[] bytes)
     {
@@ -85,7 +88,7 @@ public sealed class PosnetHandler(PrinterState s, Func<int> port) : IProtocolHan
             case "eparagonidzcancel": s.PendingIdz = null; return [];
             case "eparagonbufferget":
                 var last = s.EDocuments.LastOrDefault();
-                return last == null ? ["st4", "di0"] : ["st1", "di" + last.ReceiptNo];
+                return last == null ? ["st4", "di0"] : ["st" + Sent(last), "di" + last.ReceiptNo];
             case "trinit": s.Begin(); return [];
             case "trline":
                 s.AddLine(p["na"], decimal.Parse(p["il"], CultureInfo.InvariantCulture), int.Parse(p["vt"]), L(p, "pr"), null);
@@ -120,7 +123,9 @@ public sealed class PosnetHandler(PrinterState s, Func<int> port) : IProtocolHan
             case "pccfgset": s.CodePage = p.GetValueOrDefault("cp") ?? s.CodePage; return [];
             case "eparagonscheduleset":
             case "eparagonbufferoverrideset": return [];
-            case "eparagonconnectiontest": return ["ap0", "ht200", "cu0"];
+            case "eparagonconnectiontest":
+                int http = s.TestEReceiptServer();
+                return http == 0 ? ["cu7"] : ["ht" + http, "cu0"];
             case "tcpipcfgget":
                 return ["ip" + s.Network[0], "ma" + s.Network[1], "ge" + s.Network[2], "dp" + s.Network[3], "da" + s.Network[4], "dh" + Tf(s.Dhcp)];
             case "tcpipcfgset":
@@ -135,12 +140,13 @@ public sealed class PosnetHandler(PrinterState s, Func<int> port) : IProtocolHan
             case "repositoryeventhubstate":
             case "repositorywebapistate": return ["ds" + DateTimeOffset.Now.ToString("yyyy-MM-ddTHH:mm:sszzz", CultureInfo.InvariantCulture), "lrT"];
             case "usbdrvtypeget": return ["ty0"];
-            case "eparagonbuffersummaryget": return ["ne0", "fi0", "ft0", "fr" + (500 - s.EDocuments.Count)];
+            case "eparagonbuffersummaryget":
+                return ["ne" + s.EDocuments.Count(d => d.Delivered == null), "fi0", "ft" + s.EDocuments.Count(d => d.Delivered == false), "fr" + (500 - s.EDocuments.Count)];
             case "eparagonbuffercontextset": _bufferCursor = 0; return [];
             case "eparagonbuffercontextget":
                 if (_bufferCursor >= s.EDocuments.Count) throw new PrinterException(Fault.NoDocument);
                 var doc = s.EDocuments[s.EDocuments.Count - 1 - _bufferCursor++];
-                return ["di" + doc.ReceiptNo, "id" + doc.Idz, $"rd{doc.At:yyyy-MM-ddTHH:mm:ss}", "st1"];
+                return ["di" + doc.ReceiptNo, "id" + doc.Idz, $"rd{doc.At:yyyy-MM-ddTHH:mm:ss}", "st" + Sent(doc)];
             default: throw new PrinterException(Fault.BadCommand);
         }
     }

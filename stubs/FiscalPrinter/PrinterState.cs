@@ -19,7 +19,11 @@ public sealed class PrinterException(Fault fault) : Exception(fault.ToString())
 
 public sealed record Line(string Name, decimal Quantity, int Slot, long Price, long Gross);
 public sealed record DailyReport(int Number, DateTime At, DateTime? From, DateTime? To, long[] Gross, int Receipts, int Cancelled, long CancelledAmount);
-public sealed record EDocument(int ReceiptNo, int NoInDay, int Day, string Idz, string Jws, DateTime At);
+public sealed record EDocument(int ReceiptNo, int NoInDay, int Day, string Idz, string Jws, DateTime At)
+{
+    /// <summary>Wynik wysyłki na serwer e-paragonów: null = w toku, true = przyjęty, false = nie wysłany.</summary>
+    public bool? Delivered { get; set; }
+}
 
 public sealed class Transaction
 {
@@ -129,7 +133,8 @@ public sealed class PrinterState
         PendingIdz = null;
         if (!EReceipts || (protocol != Protocol.Elzab && t.Idz == null))
             return null;
-        var doc = new EDocument(ReceiptCount, ReceiptNoInDay, NextReportNo, t.Idz ?? "", Jws(t, total, ReceiptNoInDay), now);
+        // Numer dokumentu e-paragonu to numer paragonu, który drukarka podaje programowi: ELZAB liczy je w dobie.
+        var doc = new EDocument(ReceiptCount, ReceiptNoInDay, NextReportNo, t.Idz ?? "", Jws(t, total, protocol == Protocol.Elzab ? ReceiptNoInDay : ReceiptCount), now);
         EDocuments.Add(doc);
         Deliver(doc, protocol);
         return doc;
@@ -163,9 +168,17 @@ public sealed class PrinterState
     public DailyReport Report(int number) =>
         Reports.FirstOrDefault(r => r.Number == number) ?? throw new PrinterException(Fault.NoReport);
 
-    /// <summary>E-paragon: JWS (nagłówek.ładunek.podpis) z pozycjami paragonu i sumą w groszach.</summary>
+    /// <summary>E-paragon: JWS (nagłówek.ładunek.podpis) z pozycjami paragonu; kwoty w tysięcznych złotego.</summary>
     private string Jws(Transaction t, long total, int number)
     {
+        // Brutto i VAT na stawkę; rabat obniża stawkę największej pozycji (jak w End).
+        var biggest = t.Lines.MaxBy(l => l.Gross)!;
+        var sumaNetto = t.Lines.GroupBy(l => l.Slot).Select(g =>
+        {
+            long gross = (g.Sum(l => l.Gross) - (g.Contains(biggest) ? t.Discount : 0)) * 10;
+            decimal rate = Rates[g.Key] < 100 ? Rates[g.Key] : 0;
+            return new { idStPTU = Letters[g.Key].ToString(), brutto = gross, vat = (long)Math.Round(gross * rate / (100 + rate), MidpointRounding.AwayFromZero) };
+        }).ToList();
         var payload = new
         {
             dokument = new
@@ -178,9 +191,9 @@ public sealed class PrinterState
                     NIP = t.Nip,
                     zakSprzed = Clock(),
                     uwagi = t.Idz,
-                    pozycja = t.Lines.Select(l => new { towar = new { nazwa = l.Name, ilosc = l.Quantity.ToString(System.Globalization.CultureInfo.InvariantCulture), cena = l.Price, brutto = l.Gross, idStPTU = Letters[l.Slot].ToString() } }),
-                    stPTU = Rates.Select((r, i) => new { id = Letters[i].ToString(), wart = r < 100 ? (int?)(r * 100) : null }).Where(s => s.wart != null),
-                    podsum = new { sumaBrutto = total, sumaOpust = t.Discount, waluta = "PLN" },
+                    pozycja = t.Lines.Select(l => new { towar = new { nazwa = l.Name, ilosc = l.Quantity.ToString(System.Globalization.CultureInfo.InvariantCulture), cena = l.Price * 10, brutto = l.Gross * 10, idStPTU = Letters[l.Slot].ToString() } }),
+                    stPTU = Rates.Select((r, i) => new { id = Letters[i].ToString(), wart = r < 100 ? (int?)(r * 1000) : null }).Where(s => s.wart != null),
+                    podsum = new { sumaNetto, sumaBrutto = total * 10, sumaOpust = t.Discount * 10, waluta = "PLN" },
                 },
             },
         };
@@ -190,18 +203,44 @@ public sealed class PrinterState
     }
 
     /// <summary>
-    /// Wysyła e-paragon na adres ustawiony w drukarce (albo zapasowy z paragonu). Serwer z linii
+    /// Adres serwera e-paragonów: ustawiony w drukarce (albo zapasowy z paragonu). Serwer z linii
     /// poleceń zastępuje w nim adres hosta — ścieżka z identyfikatorem licencji zostaje.
     /// </summary>
-    private void Deliver(EDocument doc, Protocol protocol)
+    private Uri? ServerUri(string? server)
     {
-        string server = string.IsNullOrWhiteSpace(PendingServer) ? EReceiptServer : PendingServer;
-        PendingServer = null;
+        server = string.IsNullOrWhiteSpace(server) ? EReceiptServer : server;
         if (Uri.TryCreate(EReceiptServerOverride, UriKind.Absolute, out var host))
             server = host.AbsolutePath.Length <= 1 && Uri.TryCreate(server, UriKind.Absolute, out var set)
                 ? new Uri(host, set.PathAndQuery).ToString() : host.ToString();
-        if (string.IsNullOrWhiteSpace(server) || !Uri.TryCreate(server, UriKind.Absolute, out var uri))
+        return Uri.TryCreate(server, UriKind.Absolute, out var uri) ? uri : null;
+    }
+
+    /// <summary>Test połączenia z serwerem e-paragonów: kod HTTP odpowiedzi, 0 gdy serwer nie odpowiada lub brak adresu.</summary>
+    public int TestEReceiptServer()
+    {
+        if (ServerUri(null) is not { } uri) return 0;
+        try
+        {
+            using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+            using var response = http.Send(new HttpRequestMessage(HttpMethod.Get, uri));
+            return (int)response.StatusCode;
+        }
+        catch (Exception)
+        {
+            return 0;
+        }
+    }
+
+    /// <summary>Wysyła e-paragon; wynik zostaje w <see cref="EDocument.Delivered"/>.</summary>
+    private void Deliver(EDocument doc, Protocol protocol)
+    {
+        var uri = ServerUri(PendingServer);
+        PendingServer = null;
+        if (uri == null)
+        {
+            doc.Delivered = false;
             return;
+        }
         object body = protocol switch
         {
             Protocol.Posnet => new { idz = doc.Idz, data = doc.Jws },
@@ -215,9 +254,11 @@ public sealed class PrinterState
                 using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
                 using var response = await http.PostAsync(uri, new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json"));
                 Console.WriteLine($"E-paragon {doc.ReceiptNo} wysłany na {uri.Host}: {(int)response.StatusCode}");
+                doc.Delivered = response.IsSuccessStatusCode;
             }
             catch (Exception ex)
             {
+                doc.Delivered = false;
                 Console.WriteLine($"E-paragon {doc.ReceiptNo} nie został wysłany: {ex.Message}");
             }
         });

@@ -3,7 +3,7 @@
 // the e-receipt link server with its storage, and the version server. One program on loopback, state in memory,
 // seeded from a JSON file; every part serves the paths the program's clients call.
 //
-//   dotnet run --project stubs/Servers -- --http 5600 --https 5601 --seed stubs/Servers/seed.json --cert /tmp/fentebex-stubs.pem
+//   dotnet run --project stubs/Servers -- --http 5600 --https 5601 --cert /tmp/fentebex-stubs.pem
 //
 // HTTPS uses a certificate made at start for 127.0.0.1/localhost; it is written as PEM to --cert so the program
 // can trust it (SSL_CERT_FILE on Linux). Apilo account addresses and link permits must be https.

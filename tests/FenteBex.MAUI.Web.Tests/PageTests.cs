@@ -71,7 +71,8 @@ public sealed class PageTests : IClassFixture<WebHost>, IAsyncLifetime
 
         home.WaitForElement("#unsaved-modal");
         Assert.Equal(before, nav.Uri);
-        home.Find("#unsaved-cancel").Click();
+        // The page may render again in between (background loads), so the click is retried.
+        home.WaitForAssertion(() => home.Find("#unsaved-cancel").Click());
         home.WaitForAssertion(() => Assert.Empty(home.FindAll("#unsaved-modal")));
     }
 

@@ -40,7 +40,8 @@ public sealed class WebHost : WebApplicationFactory<Program>
     }
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
-        => builder.ConfigureLogging(l => l.AddProvider(new ListLoggerProvider(Logs)));
+        => builder.UseSetting(VersionCheckService.VersionApiUrlConfigKey, "http://127.0.0.1:9/api/version/")
+            .ConfigureLogging(l => l.AddProvider(new ListLoggerProvider(Logs)));
 
     public async Task<FiscalUserSettings> SaveSettingsAsync(Action<FiscalUserSettings> change)
     {

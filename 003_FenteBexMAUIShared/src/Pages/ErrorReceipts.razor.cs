@@ -599,17 +599,18 @@ namespace FenteBex.MAUI.Shared.Pages
             }
 
             isResetting = false;
-            // info and err were both cleared at the start, so after a run exactly one of them
-            // holds the outcome.
-            if (failed.Count == 0)
-                info = $"Zresetowano {selectedIds.Count} paragonów. Aplikacja spróbuje je ponownie zafiskalizować.";
-            else
-                err = $"Zresetowano {selectedIds.Count - failed.Count} z {selectedIds.Count}. " +
-                      $"Błędy: {string.Join("; ", failed.Take(3))}";
-
-            // Reloading clears the selection and fetches the list again. Documents whose reset
-            // worked drop out of the list, and failed ones stay selectable for another try.
+            var total = selectedIds.Count;
+            // Reloading clears the selection and err and fetches the list again. Documents whose
+            // reset worked drop out of the list, and failed ones stay selectable for another try.
             await LoadErrorReceipts();
+
+            // The outcome is set after the reload, so it stays on screen; info was cleared at the
+            // start, so it holds only this run's success.
+            if (failed.Count == 0)
+                info = $"Zresetowano {total} paragonów. Aplikacja spróbuje je ponownie zafiskalizować.";
+            else
+                err = $"Zresetowano {total - failed.Count} z {total}. " +
+                      $"Błędy: {string.Join("; ", failed.Take(3))}";
         }
     }
 }

@@ -291,6 +291,9 @@ namespace FenteBex.MAUI.Shared.Pages
                         updateCheckMinute        = dt.ServiceUpdateCheckMinute;
                     }
                     catch { useBetaUpdate = false; updateCheckHour = updateCheckMinute = -1; }
+                    // Sprawdzenie w tle ustawia adres pobierania kanału (przycisk "Strona pobierania")
+                    // i stan aktualizacji dla UpdateNotification; nazwa jak AppState.UpdateAppName w Guardzie.
+                    _ = _versionCheckService.CheckForUpdates("FenteBexEparagonWeb", useBetaUpdate);
                 }
                 catch (Exception ex)
                 {

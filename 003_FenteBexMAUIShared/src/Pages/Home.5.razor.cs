@@ -430,6 +430,8 @@ public partial class Home : ComponentBase, IDisposable
         // Empty DNS values are shown as "brak" so the summary never has blank gaps.
         static string ShowOrNone(string? value) => string.IsNullOrWhiteSpace(value) ? "brak" : value;
 
+        err = "";
+        info = "";
         try
         {
             loading = true;

@@ -47,7 +47,7 @@ public static class DailyReportPdf
     public static string SourceLabel(DailyReportSource source, bool? paperPrinted) => source switch
     {
         DailyReportSource.SentViaProgram => paperPrinted == false ? "z programu, bez papieru" : "z programu",
-        DailyReportSource.Printer => "odczytany z drukarki",
+        DailyReportSource.Printer or DailyReportSource.BackfilledFromPrinter => "odczytany z drukarki",
         _ => "przesłany przez serwer",
     };
 

@@ -117,11 +117,11 @@ public static class PrinterMemoryParsers
 
             decimal? total = null;
             // The total is taken from podsum.sumaBrutto first, then a flat sumaBrutto, then
-            // wartAnul. Amounts are in grosze, so 12345 becomes 123.45.
+            // wartAnul. Amounts are in thousandths of a złoty, so 123450 becomes 123.45.
             if (e.TryGetProperty("podsum", out var totals) && totals.ValueKind == JsonValueKind.Object &&
-                Grosze(totals, "sumaBrutto") is { } t) total = t;
-            else if (Grosze(e, "sumaBrutto") is { } flat) total = flat;
-            else if (Grosze(e, "wartAnul") is { } voided) total = voided;      // the positive amount it reverses
+                Thousandths(totals, "sumaBrutto") is { } t) total = t;
+            else if (Thousandths(e, "sumaBrutto") is { } flat) total = flat;
+            else if (Thousandths(e, "wartAnul") is { } voided) total = voided;      // the positive amount it reverses
 
             return new JpkDocument(type, cancelled,
                 JpkId:          Long(e, "JPKID"),
@@ -181,8 +181,8 @@ public static class PrinterMemoryParsers
         return null;
     }
 
-    private static decimal? Grosze(JsonElement e, string name) =>
-        Long(e, name) is { } n ? n / 100m : null;
+    private static decimal? Thousandths(JsonElement e, string name) =>
+        Long(e, name) is { } n ? n / 1000m : null;
 
     private static string? Text(JsonElement e, string name) =>
         e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;

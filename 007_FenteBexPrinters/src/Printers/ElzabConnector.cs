@@ -6,6 +6,7 @@ using System.Text.RegularExpressions;
 using FenteBex.Printers.Diagnostics;
 using FenteBex.Printers.Elzab;
 using FenteBex.Printers.Interfaces;
+using FenteBex.Printers.Memory;
 using FenteBex.Printers.Models;
 using Microsoft.Extensions.Logging;
 
@@ -463,8 +464,12 @@ public class ElzabConnector(PrinterConnectionDetails printerConnectionDetails, I
             try { f = await Send("RDR", "A" + number.ToString(Inv)); }
             catch (ElzabProtocolException ex) when (NoSuchReportErrors.Contains(ex.ErrorCode)) { return null; }
             var data = DailyReportParsers.ParseElzabRdr(string.Join(GS, f.Skip(1)), unique);
-            if (data != null)
-                DailyReportParsers.FillComputedVat(data.Rates);
+            // Jak w raporcie POSNET: VAT wyliczony ze stawek daje sumę podatku, oznaczoną jako wyliczona.
+            if (data != null && DailyReportParsers.FillComputedVat(data.Rates))
+            {
+                data.TaxTotal = data.Rates.Sum(r => r.Vat ?? 0);
+                data.TaxComputed = true;
+            }
             return data == null || data.ReportNumber != number ? null : data;
         });
     }
@@ -500,5 +505,143 @@ public class ElzabConnector(PrinterConnectionDetails printerConnectionDetails, I
         if (await Read("SER") is { } ser) snapshot.UniqueNo = Field(ser, 'A');
         if (await Read("YJR", "A") is { } epar) snapshot.EparagonEnabled = Field(epar, 'A') == "1";
         if (await Read("YiR", "A1") is { } net) snapshot.Network = ToNetworkConfig(net);
+    }
+
+    // ===== Odczyt pamięci e-dokumentów =====================================
+
+    public const string MemoryLabel = "pamięć e-dokumentów";
+    /// <summary>Numer dokumentu w pamięci: numer doby * <see cref="DayFactor"/> + numer paragonu w dobie.</summary>
+    internal const long DayFactor = 1_000_000;
+    /// <summary>Brak dokumentu o podanym numerze (paragon bez e-dokumentu).</summary>
+    internal const string NoDocumentError = "494";
+
+    /// <summary>
+    /// Odczyt e-paragonów z pamięci drukarki: <c>SQR A6</c> podaje doby z e-dokumentami i numer ostatniego
+    /// paragonu w każdej z nich, <c>dJR</c> oddaje dokument (IDZ, JWS, stan wysyłki) po numerze paragonu i doby.
+    /// Najpierw dokumenty nowsze od już odczytanych, potem starsze — aż do daty „od” albo początku pamięci.
+    /// </summary>
+    public async Task<PrinterMemoryReadResult> ReadMemoryDocuments(PrinterMemoryQuery query, IProgress<PrinterMemoryProgress>? progress, CancellationToken ct = default)
+    {
+        var result = new PrinterMemoryReadResult { MemoryLabel = MemoryLabel };
+        try
+        {
+            List<long> ids = [];
+            using (await query.StepAsync(ct))
+                await WithConnection(async () =>
+                {
+                    await EnsureNoOpenTransactionForMemory();
+                    result.PrinterUniqueNo = Field(await SendMemoryCommand("SER"), 'A') ?? "";
+                    ids = MemoryIds(Field(await SendMemoryCommand("SQR", "A6"), 'A'));
+                });
+
+            var cursor = query.FindCursor(result.PrinterUniqueNo, MemoryLabel)?.Clone()
+                ?? new PrinterMemoryCursorState { PrinterUniqueNo = result.PrinterUniqueNo, MemoryLabel = MemoryLabel };
+            result.Cursor = cursor;
+            int processed = 0;
+
+            while (!result.Completed && processed < query.MaxDocuments)
+            {
+                ct.ThrowIfCancellationRequested();
+                using (await query.StepAsync(ct))
+                    await WithConnection(async () =>
+                    {
+                        await EnsureNoOpenTransactionForMemory();
+                        while (true)
+                        {
+                            ct.ThrowIfCancellationRequested();
+                            if (NextMemoryId(cursor, ids, query.From) is not { } next) { result.Completed = true; break; }
+                            var (id, forward) = next;
+                            string[]? reply;
+                            try { reply = await SendMemoryCommand("dJR", "A" + (id % DayFactor).ToString(Inv), "B" + (id / DayFactor).ToString(Inv), "C0"); }
+                            catch (ElzabProtocolException ex) when (ex.ErrorCode == NoDocumentError) { reply = null; }
+                            processed++;
+
+                            // Najnowszy w górę, najstarszy w dół.
+                            if (forward) { cursor.HighId = id; cursor.LowId ??= id; }
+                            else { cursor.LowId = id; cursor.HighId ??= id; if (id == ids[0]) cursor.ReachedStart = true; }
+
+                            var document = reply is null ? null : PrinterMemoryParsers.ParseJws(Field(reply, 'B'));
+                            if (document is not null)
+                            {
+                                var record = PrinterMemoryParsers.ToRecord(document, result.PrinterUniqueNo, MemoryLabel, id);
+                                record.DayNo = (int)(id / DayFactor);
+                                record.NoInDay = (int)(id % DayFactor);
+                                record.Idz = Field(reply!, 'A') is { Length: > 0 } idz ? idz : null;
+                                record.DeliveryState = Field(reply!, 'C') switch
+                                {
+                                    "0" => PrinterMemoryDeliveryState.Pending,
+                                    "1" => PrinterMemoryDeliveryState.Sent,
+                                    "2" => PrinterMemoryDeliveryState.FailedRetrying,
+                                    "3" => PrinterMemoryDeliveryState.NotSent,
+                                    _ => PrinterMemoryDeliveryState.Unknown,
+                                };
+                                result.Documents.Add(record);
+                                if (record.IssuedAt is { } issued && (cursor.OldestAt is null || issued < cursor.OldestAt))
+                                    cursor.OldestAt = issued;
+                            }
+                            progress?.Report(new PrinterMemoryProgress(result.Documents.Count,
+                                document?.IssuedAt is { } documentTime ? $"Dokument z {documentTime:dd.MM.yyyy HH:mm}" : "Sprawdzam kolejny dokument"));
+                            if (processed >= query.MaxDocuments || query.ShouldYield())
+                                break;
+                        }
+                    });
+            }
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { result.Stopped = true; }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            result.Error = PrinterMemoryErrors.Describe(ex);
+            _logger?.LogWarning("Odczyt pamięci e-dokumentów ELZAB przerwany po {Count} dokumentach: {Reason}", result.Documents.Count, result.Error);
+        }
+        return result;
+    }
+
+    /// <summary>
+    /// <c>SQR A6</c>: doby z e-dokumentami jako <c>doba/numer ostatniego paragonu</c> rozdzielone RS —
+    /// numery wszystkich dokumentów w pamięci, rosnąco.
+    /// </summary>
+    internal static List<long> MemoryIds(string? days)
+    {
+        var ids = new List<long>();
+        foreach (var entry in (days ?? "").Split(RS))
+        {
+            var part = entry.Split('/');
+            if (part.Length == 2 && long.TryParse(part[0], NumberStyles.Integer, Inv, out var day) && int.TryParse(part[1], NumberStyles.Integer, Inv, out var last))
+                for (int no = 1; no <= last; no++)
+                    ids.Add(day * DayFactor + no);
+        }
+        ids.Sort();
+        return ids;
+    }
+
+    /// <summary>
+    /// Następny dokument do odczytu: najpierw nowsze od <c>HighId</c>, potem starsze od <c>LowId</c>,
+    /// dopóki najstarszy odczytany nie jest sprzed daty „od”; null — nie ma czego czytać.
+    /// </summary>
+    internal static (long Id, bool Forward)? NextMemoryId(PrinterMemoryCursorState cursor, List<long> ids, DateTime from)
+    {
+        if (cursor.HighId is not { } high)
+            return ids.Count > 0 ? (ids[^1], true) : null;
+        int newer = ids.FindIndex(i => i > high);
+        if (newer >= 0)
+            return (ids[newer], true);
+        if (cursor.ReachedStart || cursor.OldestAt < from)
+            return null;
+        int older = ids.FindLastIndex(i => i < (cursor.LowId ?? high));
+        return older >= 0 ? (ids[older], false) : null;
+    }
+
+    // Odczyt pamięci nie może przerwać otwartej transakcji.
+    private async Task EnsureNoOpenTransactionForMemory()
+    {
+        if (Field(await SendMemoryCommand("ySR", "R2"), 'A') == "1")
+            throw new PrinterMemoryTransactionOpenException();
+    }
+
+    /// <summary>Każdy rozkaz odczytu pamięci przechodzi przez listę rozkazów dozwolonych dla odczytu.</summary>
+    private Task<string[]> SendMemoryCommand(string command, params string[] fields)
+    {
+        PrinterMemoryCommands.EnsureAllowed(PrinterProtocol.ELZAB, string.Join(GS, [command, .. fields]));
+        return Send(command, fields);
     }
 }

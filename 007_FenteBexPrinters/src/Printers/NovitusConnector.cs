@@ -426,7 +426,12 @@ public class NovitusConnector(PrinterConnectionDetails printerConnectionDetails,
             try { data = DailyReportParsers.ParseNovitus101(await Query("101;" + number.ToString(Inv) + "#s")); }
             catch (NovitusProtocolException ex) when (NoSuchReportErrors.Contains(ex.ErrorCode)) { return null; }
             if (data != null)
+            {
                 DailyReportParsers.FillComputedVat(data.Rates);
+                // Raport 101 podaje tylko brutto stawek — VAT razem liczony z wierszy, jak w POSNET.
+                data.TaxTotal = data.Rates.Sum(r => r.Vat ?? 0);
+                data.TaxComputed = true;
+            }
             return data == null || data.ReportNumber != number ? null : data;
         });
     }
@@ -495,6 +500,116 @@ public class NovitusConnector(PrinterConnectionDetails printerConnectionDetails,
         if (await DiagnosticRead(snapshot, "101#s", () => Query("101#s"), ct) is { } report
             && DailyReportParsers.ParseNovitus101(report) is { } last)
             snapshot.LastDailyReportDate = last.ReportAt;
+    }
+
+    /// <summary>Błąd „Brak danych” — w pamięci nie ma dokumentu w żądanym kierunku.</summary>
+    internal const string NoDocumentError = "1046";
+
+    /// <summary>
+    /// Odczyt e-dokumentów z pamięci chronionej: <c>210#s</c> podaje pamięć i numer najnowszego JPK,
+    /// <c>1@PMI&lt;nr&gt;/0/0/511/</c> czyta dokument o numerze nie mniejszym, <c>0@PMI…</c> — nie
+    /// większym niż podany; rekord <c>@PMD</c> niesie JWS dokumentu.
+    /// </summary>
+    public async Task<PrinterMemoryReadResult> ReadMemoryDocuments(PrinterMemoryQuery query, IProgress<PrinterMemoryProgress>? progress, CancellationToken ct = default)
+    {
+        var result = new PrinterMemoryReadResult();
+        try
+        {
+            PrinterMemoryParsers.NovitusMemoryInfo info;
+            // Numer unikatowy i stan pamięci — w osobnym kroku, gdy nie ma otwartej transakcji.
+            using (await query.StepAsync(ct))
+            {
+                try
+                {
+                    OpenConnection();
+                    await EnsureNoOpenTransactionForMemory();
+                    result.PrinterUniqueNo = Data(await MemoryQuery("#n")).Trim();
+                    info = PrinterMemoryParsers.ParseNovitus210(await MemoryQuery("210#s"))
+                        ?? throw new InvalidDataException("Drukarka nie podała stanu pamięci dokumentów.");
+                }
+                finally
+                {
+                    CloseConnection();
+                }
+            }
+            result.MemoryLabel = info.Label;
+            var cursor = query.FindCursor(result.PrinterUniqueNo, info.Label)?.Clone()
+                ?? new PrinterMemoryCursorState { PrinterUniqueNo = result.PrinterUniqueNo, MemoryLabel = info.Label };
+            result.Cursor = cursor;
+            int processed = 0;
+
+            while (!result.Completed && processed < query.MaxDocuments)
+            {
+                ct.ThrowIfCancellationRequested();
+                using (await query.StepAsync(ct))
+                {
+                    try
+                    {
+                        OpenConnection();
+                        await EnsureNoOpenTransactionForMemory();
+                        while (processed < query.MaxDocuments)
+                        {
+                            ct.ThrowIfCancellationRequested();
+                            if (NextJpkId(cursor, info.LastJpkId, query.From) is not { } next) { result.Completed = true; break; }
+                            var (id, forward) = next;
+                            PrinterMemoryParsers.NovitusPmdRecord? record;
+                            try { record = PrinterMemoryParsers.ParseNovitusPmdRecord(await MemoryQuery($"{(forward ? 1 : 0)}@PMI{id.ToString(Inv)}/0/0/511/")); }
+                            catch (NovitusProtocolException ex) when (ex.ErrorCode == NoDocumentError) { record = null; }
+                            processed++;
+                            var document = record is null ? null : PrinterMemoryParsers.ParseJws(record.Data);
+                            // Drukarka oddaje najbliższy istniejący dokument, więc kursor idzie za jego numerem.
+                            long found = record is { JpkId: > 0 } r ? r.JpkId : id;
+                            if (forward)
+                            {
+                                cursor.HighId = record is null ? info.LastJpkId : found;
+                                cursor.LowId ??= found;
+                            }
+                            else
+                            {
+                                cursor.LowId = found;
+                                cursor.HighId ??= found;
+                                if (document?.IssuedAt is { } issued)
+                                    cursor.OldestAt = issued;
+                                // Brak starszego dokumentu albo numer 1 — początek pamięci.
+                                if (record is null || found <= 1)
+                                    cursor.ReachedStart = true;
+                            }
+                            if (document is not null)
+                                result.Documents.Add(PrinterMemoryParsers.ToRecord(document, result.PrinterUniqueNo, info.Label, found));
+                            progress?.Report(new PrinterMemoryProgress(result.Documents.Count,
+                                document?.IssuedAt is { } documentTime ? $"Dokument z {documentTime:dd.MM.yyyy HH:mm}" : "Sprawdzam kolejny dokument"));
+                            if (query.ShouldYield())
+                                break;
+                        }
+                    }
+                    finally
+                    {
+                        CloseConnection();
+                    }
+                }
+            }
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { result.Stopped = true; }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            result.Error = PrinterMemoryErrors.Describe(ex);
+            _logger?.LogWarning("Odczyt pamięci dokumentów NOVITUS przerwany po {Count} dokumentach: {Reason}", result.Documents.Count, result.Error);
+        }
+        return result;
+    }
+
+    // Odczyt pamięci nie może przerwać otwartej transakcji.
+    private async Task EnsureNoOpenTransactionForMemory()
+    {
+        PrinterMemoryCommands.EnsureAllowed(PrinterProtocol.NOVITUS, "ENQ");
+        if ((await StatusByte(ENQ) & EnqTransaction) != 0) throw new PrinterMemoryTransactionOpenException();
+    }
+
+    /// <summary>Każdy rozkaz odczytu pamięci przechodzi przez listę rozkazów dozwolonych dla odczytu.</summary>
+    private Task<string> MemoryQuery(string body)
+    {
+        PrinterMemoryCommands.EnsureAllowed(PrinterProtocol.NOVITUS, body);
+        return Query(body);
     }
 
     /// <summary>

@@ -18,7 +18,7 @@ namespace FenteBex.MAUI.Shared.ExternalApi.Implementations
     internal class NexoOMSApi : IErpAPI
     {
         private const int MaxReceiptsPerCycle = 20;
-        private const int NexoFiscalStatusError = 128;
+        private const int NexoFiscalStatusError = CalmeZa.Shared.Database.SubiektModels.SubiektReceiptFiscalStatus.Error;
 
         private readonly ILogger<NexoOMSApi> _logger;
         private readonly FiscalSettingsResolver _fiscalSettingsResolver;
@@ -142,7 +142,7 @@ namespace FenteBex.MAUI.Shared.ExternalApi.Implementations
                 .GroupBy(p => p.ReceiptId)
                 .ToDictionary(g => g.Key, g => g.ToList());
 
-            // Receipts the verifier cannot resolve get Nexo fiscal status 128 (the same error code
+            // Receipts the verifier cannot resolve get Nexo fiscal status 64 (the same error code
             // SetReceipt writes on a printer failure), with empty device and number, and are
             // dropped from this cycle's result.
             var verifier = new ReceiptCompletenessVerifier(
@@ -277,7 +277,7 @@ namespace FenteBex.MAUI.Shared.ExternalApi.Implementations
         {
             var settings = EnsureERPApi();
             // Status 1 marks the receipt as fiscalised and stores the printer serial number and
-            // receipt number; on error, 128 is written together with the same device data.
+            // receipt number; on error, 64 is written together with the same device data.
             return _nexoApi!.SetFiscalStatusAndDeviceBySql(int.Parse(receiptId), printerError ? NexoFiscalStatusError : 1, settings.PrinterConnectionDetails.SerialNumber, receiptNumber);
         }
 
