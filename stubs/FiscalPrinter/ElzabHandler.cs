@@ -101,8 +101,8 @@ public sealed class ElzabHandler(PrinterState s) : IProtocolHandler
             case "dJR":
                 var doc = s.EDocuments.FirstOrDefault(d => d.NoInDay == int.Parse(p['A'], Inv) && d.Day == int.Parse(p['B'], Inv))
                     ?? throw new PrinterException(Fault.NoDocument);
-                // C: stan wysyłki — 0 w toku, 1 przyjęty przez serwer, 3 niewysłany.
-                return ["A" + doc.Idz, "B" + doc.Jws, "C" + (doc.Delivered switch { null => 0, true => 1, false => 3 })];
+                // C: stan wysyłki (EDocument.DeliveryCode).
+                return ["A" + doc.Idz, "B" + doc.Jws, "C" + doc.DeliveryCode];
             case "XCR":
                 var code = p.GetValueOrDefault('A') ?? "";
                 return ["A" + (Texts.TryGetValue(code, out var text) ? text : "Błąd " + code)];

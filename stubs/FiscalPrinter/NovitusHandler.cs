@@ -138,11 +138,11 @@ public sealed class NovitusHandler(PrinterState s) : IProtocolHandler
     }
 
     /// <summary>
-    /// Rekord pamięci: status (stan wysyłki: 0 w toku, 1 przyjęty, 3 nie wysłany) /
+    /// Rekord pamięci: status (stan wysyłki, <see cref="EDocument.DeliveryCode"/>) /
     /// typ 1 (paragon) / rozmiar / pozycja / numer JPK, wiersz nabywcy (pusty) i JWS.
     /// </summary>
     private static string Record(EDocument d, int position) =>
-        $"@PMD{d.Delivered switch { true => 1, false => 3, null => 0 }}/1/{d.Jws.Length}/{position}/{position + 1}\r\r{d.Jws}";
+        $"@PMD{d.DeliveryCode}/1/{d.Jws.Length}/{position}/{position + 1}\r\r{d.Jws}";
 
     /// <summary>Raport dobowy: numer unikatowy, data, linia sum (numer/A..G/suma/paragony/anulowane/stawki/waluta), zakres sprzedaży.</summary>
     private string Report(DailyReport r) =>

@@ -26,9 +26,6 @@ public sealed class PosnetHandler(PrinterState s, Func<int> port) : IProtocolHan
         _ => "1",
     };
 
-    /// <summary>Stan wysyłki e-dokumentu: 0 = nieprzesłany (w toku), 1 = przesłany, 3 = nie przesłany.</summary>
-    private static string Sent(EDocument d) => d.Delivered switch { null => "0", true => "1", false => "3" };
-
     public static ushort Crc(byte[] bytes)
     {
         ushort crc = 0;
@@ -88,7 +85,7 @@ public sealed class PosnetHandler(PrinterState s, Func<int> port) : IProtocolHan
             case "eparagonidzcancel": s.PendingIdz = null; return [];
             case "eparagonbufferget":
                 var last = s.EDocuments.LastOrDefault();
-                return last == null ? ["st4", "di0"] : ["st" + Sent(last), "di" + last.ReceiptNo];
+                return last == null ? ["st4", "di0"] : ["st" + last.DeliveryCode, "di" + last.ReceiptNo];
             case "trinit": s.Begin(); return [];
             case "trline":
                 s.AddLine(p["na"], decimal.Parse(p["il"], CultureInfo.InvariantCulture), int.Parse(p["vt"]), L(p, "pr"), null);
@@ -146,7 +143,7 @@ public sealed class PosnetHandler(PrinterState s, Func<int> port) : IProtocolHan
             case "eparagonbuffercontextget":
                 if (_bufferCursor >= s.EDocuments.Count) throw new PrinterException(Fault.NoDocument);
                 var doc = s.EDocuments[s.EDocuments.Count - 1 - _bufferCursor++];
-                return ["di" + doc.ReceiptNo, "id" + doc.Idz, $"rd{doc.At:yyyy-MM-ddTHH:mm:ss}", "st" + Sent(doc)];
+                return ["di" + doc.ReceiptNo, "id" + doc.Idz, $"rd{doc.At:yyyy-MM-ddTHH:mm:ss}", "st" + doc.DeliveryCode];
             default: throw new PrinterException(Fault.BadCommand);
         }
     }

@@ -23,6 +23,8 @@ public sealed record EDocument(int ReceiptNo, int NoInDay, int Day, string Idz, 
 {
     /// <summary>Wynik wysyłki na serwer e-paragonów: null = w toku, true = przyjęty, false = nie wysłany.</summary>
     public bool? Delivered { get; set; }
+    /// <summary>Stan wysyłki, jak go podają drukarki: 0 w toku, 1 przyjęty, 3 nie wysłany.</summary>
+    public int DeliveryCode => Delivered switch { null => 0, true => 1, false => 3 };
 }
 
 public sealed class Transaction
@@ -125,16 +127,19 @@ public sealed class PrinterState
         DayTo = now;
         // Rabat obniża stawkę największej pozycji.
         var biggest = t.Lines.MaxBy(l => l.Gross)!;
+        var slotGross = new long[7];
         foreach (var l in t.Lines)
         {
-            DayGross[l.Slot] += l.Gross - (ReferenceEquals(l, biggest) ? t.Discount : 0);
+            slotGross[l.Slot] += l.Gross - (ReferenceEquals(l, biggest) ? t.Discount : 0);
             SoldNames.TryAdd(l.Name, l.Slot);
         }
+        for (int i = 0; i < slotGross.Length; i++)
+            DayGross[i] += slotGross[i];
         PendingIdz = null;
         if (!EReceipts || (protocol != Protocol.Elzab && t.Idz == null))
             return null;
         // Numer dokumentu e-paragonu to numer paragonu, który drukarka podaje programowi: ELZAB liczy je w dobie.
-        var doc = new EDocument(ReceiptCount, ReceiptNoInDay, NextReportNo, t.Idz ?? "", Jws(t, total, protocol == Protocol.Elzab ? ReceiptNoInDay : ReceiptCount), now);
+        var doc = new EDocument(ReceiptCount, ReceiptNoInDay, NextReportNo, t.Idz ?? "", Jws(t, total, slotGross, protocol == Protocol.Elzab ? ReceiptNoInDay : ReceiptCount), now);
         EDocuments.Add(doc);
         Deliver(doc, protocol);
         return doc;
@@ -169,15 +174,14 @@ public sealed class PrinterState
         Reports.FirstOrDefault(r => r.Number == number) ?? throw new PrinterException(Fault.NoReport);
 
     /// <summary>E-paragon: JWS (nagłówek.ładunek.podpis) z pozycjami paragonu; kwoty w tysięcznych złotego.</summary>
-    private string Jws(Transaction t, long total, int number)
+    private string Jws(Transaction t, long total, long[] slotGross, int number)
     {
-        // Brutto i VAT na stawkę; rabat obniża stawkę największej pozycji (jak w End).
-        var biggest = t.Lines.MaxBy(l => l.Gross)!;
-        var sumaNetto = t.Lines.GroupBy(l => l.Slot).Select(g =>
+        // Brutto (po rabacie, z End) i VAT na każdą użytą stawkę.
+        var sumaNetto = t.Lines.Select(l => l.Slot).Distinct().Select(slot =>
         {
-            long gross = (g.Sum(l => l.Gross) - (g.Contains(biggest) ? t.Discount : 0)) * 10;
-            decimal rate = Rates[g.Key] < 100 ? Rates[g.Key] : 0;
-            return new { idStPTU = Letters[g.Key].ToString(), brutto = gross, vat = (long)Math.Round(gross * rate / (100 + rate), MidpointRounding.AwayFromZero) };
+            long gross = slotGross[slot] * 10;
+            decimal rate = Rates[slot] < 100 ? Rates[slot] : 0;
+            return new { idStPTU = Letters[slot].ToString(), brutto = gross, vat = (long)Math.Round(gross * rate / (100 + rate), MidpointRounding.AwayFromZero) };
         }).ToList();
         var payload = new
         {

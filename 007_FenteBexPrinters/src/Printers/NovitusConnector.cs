@@ -518,20 +518,13 @@ public class NovitusConnector(PrinterConnectionDetails printerConnectionDetails,
             PrinterMemoryParsers.NovitusMemoryInfo info;
             // Numer unikatowy i stan pamięci — w osobnym kroku, gdy nie ma otwartej transakcji.
             using (await query.StepAsync(ct))
-            {
-                try
+                info = await WithConnection(async () =>
                 {
-                    OpenConnection();
                     await EnsureNoOpenTransactionForMemory();
                     result.PrinterUniqueNo = Data(await MemoryQuery("#n")).Trim();
-                    info = PrinterMemoryParsers.ParseNovitus210(await MemoryQuery("210#s"))
+                    return PrinterMemoryParsers.ParseNovitus210(await MemoryQuery("210#s"))
                         ?? throw new InvalidDataException("Drukarka nie podała stanu pamięci dokumentów.");
-                }
-                finally
-                {
-                    CloseConnection();
-                }
-            }
+                });
             result.MemoryLabel = info.Label;
             var cursor = query.FindCursor(result.PrinterUniqueNo, info.Label)?.Clone()
                 ?? new PrinterMemoryCursorState { PrinterUniqueNo = result.PrinterUniqueNo, MemoryLabel = info.Label };
@@ -542,10 +535,8 @@ public class NovitusConnector(PrinterConnectionDetails printerConnectionDetails,
             {
                 ct.ThrowIfCancellationRequested();
                 using (await query.StepAsync(ct))
-                {
-                    try
+                    await WithConnection(async () =>
                     {
-                        OpenConnection();
                         await EnsureNoOpenTransactionForMemory();
                         while (processed < query.MaxDocuments)
                         {
@@ -581,12 +572,7 @@ public class NovitusConnector(PrinterConnectionDetails printerConnectionDetails,
                             if (query.ShouldYield())
                                 break;
                         }
-                    }
-                    finally
-                    {
-                        CloseConnection();
-                    }
-                }
+                    });
             }
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { result.Stopped = true; }
