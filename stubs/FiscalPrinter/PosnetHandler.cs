@@ -71,7 +71,7 @@ public sealed class PosnetHandler(PrinterState s, Func<int> port) : IProtocolHan
         {
             case "!sdev": return ["ds0", "qeT", "peF", "tl0"];
             case "strns": return ["to" + (s.Open != null ? 1 : 0), "ts0"];
-            case "scnt": return ["bn" + s.ReceiptCount, "hn" + s.ReceiptCount, "bc0", "nu" + s.UniqueNo];
+            case "scnt": return ["bn" + s.ReceiptCount, "hn" + s.Printouts.Count, "bc0", "nu" + s.UniqueNo];
             case "dbchkplu": return ["bl" + Tf(s.IsBlocked(p["na"], int.Parse(p["vt"])))];
             case "eparagonstatusget": return ["st" + Tf(s.EReceipts)];
             case "eparagonstatusset": s.EReceipts = p.GetValueOrDefault("st") == "1"; return [];
@@ -94,6 +94,8 @@ public sealed class PosnetHandler(PrinterState s, Func<int> port) : IProtocolHan
             case "trdiscntsubtot": s.SetDiscount(L(p, "rw")); return [];
             case "trpack": s.AddPackaging((p.ContainsKey("ne") ? -1 : 1) * L(p, "wa")); return [];
             case "ftrcfg":
+                (s.Open ?? throw new PrinterException(Fault.NoTransaction)).Cashier = p.GetValueOrDefault("cc");
+                return [];
             case "trpayment":
                 if (s.Open == null) throw new PrinterException(Fault.NoTransaction);
                 return [];

@@ -26,6 +26,8 @@ public sealed record EDocument(int ReceiptNo, int NoInDay, int Day, string Idz, 
     /// <summary>Stan wysyłki, jak go podają drukarki: 0 w toku, 1 przyjęty, 3 nie wysłany.</summary>
     public int DeliveryCode => Delivered switch { null => 0, true => 1, false => 3 };
 }
+/// <summary>Wydrukowany paragon (także anulowany) z numerem wydruku — zapis kopii elektronicznej.</summary>
+public sealed record Printout(int No, int ReceiptNo, DateTime At, Transaction Receipt, long Total, bool Cancelled, EDocument? EReceipt);
 
 public sealed class Transaction
 {
@@ -34,6 +36,8 @@ public sealed class Transaction
     public long Packaging;
     public string? Nip;
     public string? Idz;
+    public string? Cashier;
+    public DateTime Started;
     public long Sum => Lines.Sum(l => l.Gross);
 }
 
@@ -59,6 +63,8 @@ public sealed class PrinterState
     public DateTime? DayTo { get; private set; }
     public List<DailyReport> Reports { get; } = [];
     public List<EDocument> EDocuments { get; } = [];
+    /// <summary>Kopia elektroniczna: wydruki paragonów w kolejności numerów wydruku.</summary>
+    public List<Printout> Printouts { get; } = [];
     /// <summary>Nazwa towaru → stawka, pod którą był sprzedany (zmiana stawki blokuje towar).</summary>
     public Dictionary<string, int> SoldNames { get; } = new(StringComparer.OrdinalIgnoreCase);
 
@@ -82,7 +88,7 @@ public sealed class PrinterState
         if (Open != null) throw new PrinterException(Fault.TransactionOpen);
         // Sprzedaż z poprzedniego dnia bez raportu dobowego blokuje nowy paragon.
         if (DayFrom is { } from && from.Date < Clock().Date) throw new PrinterException(Fault.DailyReportRequired);
-        Open = new Transaction { Idz = PendingIdz };
+        Open = new Transaction { Idz = PendingIdz, Started = Clock() };
     }
 
     public bool IsBlocked(string name, int slot) => SoldNames.TryGetValue(name, out var sold) && sold != slot;
@@ -136,12 +142,16 @@ public sealed class PrinterState
         for (int i = 0; i < slotGross.Length; i++)
             DayGross[i] += slotGross[i];
         PendingIdz = null;
-        if (!EReceipts || (protocol != Protocol.Elzab && t.Idz == null))
-            return null;
-        // Numer dokumentu e-paragonu to numer paragonu, który drukarka podaje programowi: ELZAB liczy je w dobie.
-        var doc = new EDocument(ReceiptCount, ReceiptNoInDay, NextReportNo, t.Idz ?? "", Jws(t, total, slotGross, protocol == Protocol.Elzab ? ReceiptNoInDay : ReceiptCount), now);
-        EDocuments.Add(doc);
-        Deliver(doc, protocol);
+        EDocument? doc = null;
+        if (EReceipts && (protocol == Protocol.Elzab || t.Idz != null))
+        {
+            // Numer dokumentu e-paragonu to numer, który drukarka podaje programowi: POSNET numer wydruku, ELZAB numer paragonu w dobie.
+            int number = protocol switch { Protocol.Elzab => ReceiptNoInDay, Protocol.Posnet => Printouts.Count + 1, _ => ReceiptCount };
+            doc = new EDocument(ReceiptCount, ReceiptNoInDay, NextReportNo, t.Idz ?? "", Jws(t, total, slotGross, number), now);
+            EDocuments.Add(doc);
+            Deliver(doc, protocol);
+        }
+        Printouts.Add(new Printout(Printouts.Count + 1, ReceiptCount, now, t, total, false, doc));
         return doc;
     }
 
@@ -151,6 +161,8 @@ public sealed class PrinterState
         {
             DayCancelled++;
             DayCancelledAmount += t.Sum - t.Discount;
+            if (t.Lines.Count > 0)
+                Printouts.Add(new Printout(Printouts.Count + 1, 0, Clock(), t, t.Sum - t.Discount, true, null));
         }
         Open = null;
         PendingIdz = null;

@@ -21,8 +21,10 @@ public sealed class StandInServer : IDisposable
     private readonly CancellationTokenSource _stop = new();
     private readonly Protocol _protocol;
     private readonly IProtocolHandler _handler;
+    private readonly PosnetFspServer? _fsp;
 
-    public StandInServer(Protocol protocol, PrinterState state, int port = 0)
+    /// <param name="fspPort">Port UDP kopii elektronicznej POSNET (0 — przydzielony przez system).</param>
+    public StandInServer(Protocol protocol, PrinterState state, int port = 0, int fspPort = 0)
     {
         _protocol = protocol;
         State = state;
@@ -33,6 +35,7 @@ public sealed class StandInServer : IDisposable
             Protocol.Novitus => new NovitusHandler(state),
             _ => new ElzabHandler(state),
         };
+        _fsp = protocol == Protocol.Posnet ? new PosnetFspServer(state, fspPort) : null;
     }
 
     public PrinterState State { get; }
@@ -40,9 +43,13 @@ public sealed class StandInServer : IDisposable
     /// <summary>Port, na którym drukarka słucha (przy porcie 0 — przydzielony przez system).</summary>
     public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
 
+    /// <summary>Port UDP, na którym POSNET podaje kopię elektroniczną (FSP); null dla innych protokołów.</summary>
+    public int? FspPort => _fsp?.Port;
+
     public void Start()
     {
         _listener.Start();
+        _fsp?.Start();
         _ = AcceptLoop();
     }
 
@@ -116,5 +123,6 @@ public sealed class StandInServer : IDisposable
     {
         _stop.Cancel();
         _listener.Stop();
+        _fsp?.Dispose();
     }
 }
