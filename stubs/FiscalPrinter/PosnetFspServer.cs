@@ -75,13 +75,14 @@ public sealed class PosnetFspServer : IDisposable
         string error = "Brak pliku lub katalogu";
         lock (_state.Sync)
         {
-            var files = _state.Printouts.ToDictionary(p => PathOf(p.No), Bin);
+            // Plik powstaje dopiero, gdy jest potrzebny: przy pobraniu albo dla rozmiaru w listingu.
+            var files = _state.Printouts.ToDictionary(p => PathOf(p.No));
             switch (b[0])
             {
                 case CcVersion: data = Z("POSNET FSP (stand-in) 1.0"); break;
                 case CcBye: data = []; _keys.Remove(from); break;
                 case CcGetDir: data = Listing(files, path, block) is { } listing ? Slice(listing, position, block) : null; break;
-                case CcGetFile: data = files.TryGetValue(path, out var file) ? Slice(file, position, block) : null; break;
+                case CcGetFile: data = files.TryGetValue(path, out var file) ? Slice(Bin(file), position, block) : null; break;
                 default: data = null; error = "Nieobsługiwane polecenie"; break;
             }
         }
@@ -117,13 +118,13 @@ public sealed class PosnetFspServer : IDisposable
     /// 2 katalog), nazwa z NUL, wyrównany do 4 B; pełny blok kończy wpis typu 0x2a i zera do
     /// rozmiaru bloku, cały listing — wpis typu 0. Null: katalogu nie ma.
     /// </summary>
-    private static byte[]? Listing(Dictionary<string, byte[]> files, string directory, int block)
+    private byte[]? Listing(Dictionary<string, Printout> files, string directory, int block)
     {
         var entries = files.Where(f => f.Key.StartsWith(directory + "/", StringComparison.Ordinal))
             .Select(f => (Path: f.Key[(directory.Length + 1)..], f.Value))
             .GroupBy(f => f.Path.Split('/')[0])
             .OrderBy(g => g.Key, StringComparer.Ordinal)
-            .Select(g => (Name: g.Key, Directory: g.First().Path.Contains('/'), Size: g.First().Path.Contains('/') ? 0 : g.First().Value.Length))
+            .Select(g => g.First().Path.Contains('/') ? (Name: g.Key, Directory: true, Size: 0) : (Name: g.Key, Directory: false, Size: Bin(g.First().Value).Length))
             .ToList();
         if (entries.Count == 0) return null;
         var time = (uint)DateTimeOffset.UtcNow.ToUnixTimeSeconds();
