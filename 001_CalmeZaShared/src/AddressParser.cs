@@ -39,8 +39,11 @@ public static class AddressParser {
 		var normalized = FlatSeparator.Replace(address.Trim(), "/");
 		normalized = Regex.Replace(normalized, @"\s+", " ");
 		var parts = normalized.Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries);
+		if (parts.Length == 0) {
+			return ("", "", "");
+		}
 		// Trailing "," or "." is dropped so "ul. Lipowa 5." still counts as a number. The
-		// whitespace guard above keeps parts from ever being empty.
+		// check above keeps parts from being empty here.
 		var lastToken = parts[parts.Length - 1].Trim(new char[] { ',', '.' });
 
 		if (!NumberToken.IsMatch(lastToken)) {
