@@ -114,6 +114,8 @@ namespace CalmeZa.Shared.Baselinker
                 {
                     product.GrossPrice = product.GrossPrice * ret.Invoice.ExchangeRate;
                 }
+                ret.Delivery.DeliveryPrice = ret.Delivery.DeliveryPrice * ret.Invoice.ExchangeRate;
+                ret.OrderTotal = ret.OrderTotal * ret.Invoice.ExchangeRate;
                 ret.Invoice.ExchangeCurrency = "";
                 ret.Invoice.ExchangeRate = 0;
                 ret.Currency = "PLN";
