@@ -297,7 +297,7 @@ namespace CalmeZa.Shared.Sellasist
                     Name = receiptProduct.Name,
                     GrossPrice = receiptProduct.PriceGross,
                     Quantity = receiptProduct.Quantity,
-                    Sku = receiptProduct.Symbol,
+                    Sku = receiptProduct.Symbol ?? "",
                     TaxRate = receiptProduct.Vat
                 };
 
@@ -442,7 +442,7 @@ namespace CalmeZa.Shared.Sellasist
                     Name = product.Name,
                     GrossPrice = product.Price,
                     Quantity = product.Quantity,
-                    Sku = product.Symbol,
+                    Sku = product.Symbol ?? "",
                     TaxRate = product.TaxRate ?? 23
                 };
                 // The offer id setting takes priority over the additional-field lookup. A missing
@@ -764,7 +764,7 @@ namespace CalmeZa.Shared.Sellasist
                 order.Invoice.ExchangeCurrency = "PLN";
                 // An unparseable rate leaves ExchangeRate unset and prices unconverted, while
                 // ExchangeCurrency is still "PLN".
-                if(decimal.TryParse(CleanDashValue(newDocument.ExchangeRate), out var parsedExchangeRate))
+                if(decimal.TryParse(CleanDashValue(newDocument.ExchangeRate).Replace(',', '.'), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var parsedExchangeRate))
                 {
                     order.Invoice.ExchangeRate = parsedExchangeRate;
                     if (order.Invoice.ExchangeRate > 0)
