@@ -42,10 +42,12 @@ public static class AdditionalFieldProductMapping {
 
 				// A second attempt with trimmed custom field value.
 				if (resolvedSku is null) {
-					// Every fallback key is tried, and the last lookup's result wins, even if it
-					// is null after an earlier hit.
+					// Fallback keys are tried in order, and the first lookup that resolves wins.
 					foreach (var key in ProductKey.TrimmedFallbacks(new[] { afValue }, trimProductKeys)) {
 						resolvedSku = await skuByAF(key);
+						if (resolvedSku is not null) {
+							break;
+						}
 					}
 				}
 
