@@ -33,8 +33,8 @@ public class ApiloApi
 	private int _callsLimitPerMinute = 100;
     private string callsCounterKey = "apilo";
     /// <summary>
-    /// Static and unsynchronised: timestamps of recent calls per counter key, read and pruned by
-    /// ThrotleRequest.
+    /// Static and guarded by a lock on itself: timestamps of recent calls per counter key, read and
+    /// pruned by ThrotleRequest.
     /// </summary>
     static Dictionary<string, List<DateTime>> calls = new Dictionary<string, List<DateTime>>();
     public ApiloApi(ILogger<ApiloApi> logger)
@@ -55,9 +55,12 @@ public class ApiloApi
 		_callsLimitPerMinute = callsPerMinute;
 		
 		_extendedLogs = extendedLogs;
-        if (!calls.ContainsKey(callsCounterKey))
+        lock (calls)
         {
-            calls[callsCounterKey] = new List<DateTime>();
+            if (!calls.ContainsKey(callsCounterKey))
+            {
+                calls[callsCounterKey] = new List<DateTime>();
+            }
         }
         // Rebuilds the REST client so a new token or base URL takes effect.
         GetClient(true);
@@ -223,18 +226,23 @@ public class ApiloApi
     private async Task ThrotleRequest()
     {
 	    // Waits while more than the limit of calls falls within the last 60 seconds, pruning older
-	    // entries each round and rechecking every 3 seconds.
-	    while (calls[callsCounterKey].Count > _callsLimitPerMinute)
+	    // entries each round and rechecking every 3 seconds; the call is then recorded.
+	    while (true)
 	    {   
-		    //stare  usuwamy z listy
-		    calls[callsCounterKey].RemoveAll(x => x < DateTime.Now.AddSeconds(-60));
-		    //Jak nadal przekraczamy limit to w celu spowolnienia całej aplikacji  ( w sumie nie powinno to mieć znaczenia bo wyścig  z 
-		    // Api Apilo jest wyścigiem między wątkami)
-		    if (calls[callsCounterKey].Count > _callsLimitPerMinute)
+		    lock (calls)
 		    {
+			    //stare  usuwamy z listy
+			    calls[callsCounterKey].RemoveAll(x => x < DateTime.Now.AddSeconds(-60));
+			    if (calls[callsCounterKey].Count <= _callsLimitPerMinute)
+			    {
+				    calls[callsCounterKey].Add(DateTime.Now);
+				    return;
+			    }
+			    //Jak nadal przekraczamy limit to w celu spowolnienia całej aplikacji  ( w sumie nie powinno to mieć znaczenia bo wyścig  z 
+			    // Api Apilo jest wyścigiem między wątkami)
 			    _logger?.LogInformation($"Zbyt dużo zapytań do Apilo {calls[callsCounterKey].Count}/{_callsLimitPerMinute}");
-                await Task.Delay(3000);	    
 		    }
+		    await Task.Delay(3000);	    
 	    }
     }
 
@@ -258,7 +266,6 @@ public class ApiloApi
 	    await ThrotleRequest();
 		// The call is recorded before it is sent, so failed calls and retries count toward the
 		// limit.
-		calls[callsCounterKey].Add(DateTime.Now);
 	    var resp = await client.ExecuteAsync<T>(request);
 
 	    return resp;
@@ -266,7 +273,6 @@ public class ApiloApi
     private async Task<RestResponse> ExecuteRequestThrotled(RestClient client, RestRequest request)
     {
 	    await ThrotleRequest();
-	    calls[callsCounterKey].Add(DateTime.Now);
 	    var resp = await client.ExecuteAsync(request);
 
 	    return resp;
