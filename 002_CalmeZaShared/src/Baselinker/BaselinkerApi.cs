@@ -27,6 +27,7 @@ namespace CalmeZa.Shared.Baselinker
         /// last minute.
         /// </summary>
         private static Dictionary<string, List<DateTime>> calls = new Dictionary<string, List<DateTime>>();
+        private static readonly object callsLock = new object();
         private string callsCounterKey = "";
         private int _callsLimitPerMinute;
         private string baseUrl;
@@ -70,8 +71,11 @@ namespace CalmeZa.Shared.Baselinker
             // The list must exist before any request, because the throttle and the call recording
             // index calls[callsCounterKey] directly and would throw KeyNotFoundException
             // otherwise.
-            if (!calls.ContainsKey(callsCounterKey))
-                calls[callsCounterKey] = new List<DateTime>();
+            lock (callsLock)
+            {
+                if (!calls.ContainsKey(callsCounterKey))
+                    calls[callsCounterKey] = new List<DateTime>();
+            }
 
             GetClient();
         }
@@ -260,8 +264,8 @@ namespace CalmeZa.Shared.Baselinker
         public async Task<List<BaselinkerOrder>> GetAllOrdersFromStatuses(long[] statusIds, bool getUnconfirmedOrders = false, CancellationToken ct = default)
         {
             // Order ids are deduplicated across all statuses and pages. Paging restarts from the
-            // last returned order's DateAdd, so the boundary order is fetched again and has to be
-            // skipped.
+            // last returned order's date_confirmed, so the boundary orders are fetched again and have
+            // to be skipped.
             var processedOrders = new HashSet<long>();
             var ret = new List<BaselinkerOrder>();
             foreach (var statusId in statusIds)
@@ -279,17 +283,20 @@ namespace CalmeZa.Shared.Baselinker
                     }
                     if (r?.Count > 0)
                     {
+                        var added = 0;
                         foreach (var o in r)
                         {
                             if (processedOrders.Add(o.OrderId))
                             {
                                 ret.Add(o);
+                                added++;
                             }
                         }
-                        // This takes the last order added overall, not the last one in r. If every
-                        // order in r was already seen, the date does not advance and the same page
-                        // can be requested again.
-                        lastUnixDate = ret.Last().DateAdd;
+                        // The next page starts at the latest date_confirmed in r, the field the
+                        // request filters on, and never goes back. If every order in r was already
+                        // seen, the start moves on by at least one second, so the same page is not
+                        // requested again.
+                        lastUnixDate = Math.Max(r.Max(o => o.DateConfirmed), added > 0 ? lastUnixDate : lastUnixDate + 1);
                     }
                 } while (r?.Count == 100);
             }
@@ -328,7 +335,7 @@ namespace CalmeZa.Shared.Baselinker
             // This path skips ExecuteWithRetry but still goes through the throttle and records the
             // call, so configuration screens count against the same per-minute budget.
             await ThrotleRequest().WaitAsync(ct);
-            calls[callsCounterKey].Add(TimeProvider.System.GetLocalNow().DateTime);
+            RecordCall(TimeProvider.System.GetLocalNow().DateTime);
 
             // A separate short-lived client is used here without the custom Baselinker converters.
             // Only JSON numbers given as strings are relaxed.
@@ -610,7 +617,15 @@ namespace CalmeZa.Shared.Baselinker
         public async Task<BaselinkerAddOrderResponse> CreateOrder(BaselinkerAddOrderRequest order, CancellationToken ct = default)
         {
             var req = CreateRequest("addOrder", order);
-            return await ExecuteWithRetry<BaselinkerAddOrderResponse>(req, ct);
+            var resp = await ExecuteRequestThrotled<BaselinkerAddOrderResponse>(GetClient(), req);
+            if (ShouldLogPayload("addOrder"))
+                _logger?.LogInformation(resp?.Content ?? "");
+            if (resp == null || !resp.IsSuccessful || resp.Data?.Status != "SUCCESS")
+            {
+                _logger?.LogError("Api baselinkera jest niedostępne. Spróbuj później...\r\n" + resp?.Content);
+                throw new Exception($"Błąd w trakcie zapytania do: addOrder| {resp?.Data?.ErrorCode ?? ""}: {resp?.Data?.ErrorMessage ?? ""}");
+            }
+            return resp.Data;
         }
         protected virtual async Task ThrotleRequest()
         {
@@ -618,15 +633,25 @@ namespace CalmeZa.Shared.Baselinker
             // older than a minute are pruned only while the count is above the limit. The wait
             // repeats in 3-second steps until the window has room. The shared static dictionary is
             // what makes two instances with the same token and api name share one budget.
-            while (calls[callsCounterKey].Count > _callsLimitPerMinute)
+            while (GetCallsCount() > _callsLimitPerMinute)
             {
-                calls[callsCounterKey].RemoveAll(x => x < DateTime.Now.AddSeconds(-60));
-                if (calls[callsCounterKey].Count > _callsLimitPerMinute)
+                lock (callsLock) calls[callsCounterKey].RemoveAll(x => x < DateTime.Now.AddSeconds(-60));
+                if (GetCallsCount() > _callsLimitPerMinute)
                 {
-                    _logger?.LogInformation($"{_apiName} {baseUrl} Zbyt dużo zapytań do Baselinker. Kolejkuję... {calls[callsCounterKey].Count}/{_callsLimitPerMinute}");
+                    _logger?.LogInformation($"{_apiName} {baseUrl} Zbyt dużo zapytań do Baselinker. Kolejkuję... {GetCallsCount()}/{_callsLimitPerMinute}");
                     await Task.Delay(3000);
                 }
             }
+        }
+
+        private int GetCallsCount()
+        {
+            lock (callsLock) return calls[callsCounterKey].Count;
+        }
+
+        private void RecordCall(DateTime time)
+        {
+            lock (callsLock) calls[callsCounterKey].Add(time);
         }
 
         /// <summary>
@@ -727,14 +752,14 @@ namespace CalmeZa.Shared.Baselinker
             await ThrotleRequest();
             // The call is recorded before it runs, so failed and retried calls also count toward
             // the limit.
-            calls[callsCounterKey].Add(DateTime.Now);
+            RecordCall(DateTime.Now);
             RestResponse<T> resp = await client.ExecuteAsync<T>(request);
             return resp;
         }
         private async Task<RestResponse> ExecuteRequestThrotled(RestClient client, RestRequest request)
         {
             await ThrotleRequest();
-            calls[callsCounterKey].Add(DateTime.Now);
+            RecordCall(DateTime.Now);
             RestResponse resp = await client.ExecuteAsync(request);
             return resp;
         }
