@@ -189,8 +189,8 @@ namespace CalmeZa.Shared.Converters
 
         public override void Write(Utf8JsonWriter writer, CustomExtraField value, JsonSerializerOptions options)
         {
-            // A string wins over a file; with neither set nothing is written, which leaves the
-            // output invalid inside an object.
+            // A string wins over a file; with neither set the string is written as is ("" or
+            // null).
             if (!string.IsNullOrEmpty(value.String))
             {
                 writer.WriteStringValue(value.String);
@@ -202,6 +202,10 @@ namespace CalmeZa.Shared.Converters
                 writer.WriteString("title", value.File.Title);
                 writer.WriteString("url", value.File.Url);
                 writer.WriteEndObject();
+            }
+            else
+            {
+                writer.WriteStringValue(value.String);
             }
         }
     }
