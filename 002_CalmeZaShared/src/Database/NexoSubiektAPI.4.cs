@@ -576,9 +576,10 @@ WHERE [Id] = @docId;";
             }
             catch (Exception ex)
             {
-                // Failures are only logged and never thrown, so a caller cannot tell whether the
+                // Failures are logged and rethrown, so a caller can tell whether the
                 // status was recorded.
                 _logger.LogError("Nexo: nie mogę zaktualizować statusu fiskalizacji dokumentu {DocId}: {Message}", docId, ex.Message);
+                throw;
             }
         }
     }
