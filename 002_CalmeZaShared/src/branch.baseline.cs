@@ -50,12 +50,12 @@ namespace CalmeZa.Shared {
             new(@"^\d+[a-zA-Z]?(?:[/\-]\d+[a-zA-Z]?)*$", System.Text.RegularExpressions.RegexOptions.Compiled);
 
         /// <summary>
-        /// Replaces a flat marker with "/" only when a digit comes before it and a letter or digit
+        /// Replaces a flat marker with "/" only when a digit (optionally followed by one letter) comes before it and a letter or digit
         /// follows after whitespace. For example, "21 m. 41" and "21 lok 41" both become "21/41". A
         /// street name containing "m" is never touched, because no digit precedes it.
         /// </summary>
         private static readonly System.Text.RegularExpressions.Regex FlatSeparator = new(
-            @"(?<=\d)\s*(?:m|lok|mieszk|mieszkanie|lokal)\.?\s+(?=[\dA-Za-z])",
+            @"(?<=\d[A-Za-z]?)\s*(?:m|lok|mieszk|mieszkanie|lokal)\.?\s+(?=[\dA-Za-z])",
             System.Text.RegularExpressions.RegexOptions.Compiled | System.Text.RegularExpressions.RegexOptions.IgnoreCase);
     }
 }
