@@ -514,7 +514,7 @@ public class ApiloReceiptSettings : ComponentBase, IDisposable
 	}
 
 	/// <summary>
-	/// Exceptions from RetryStoppedAsync are not caught here, and finally only clears _busy. A null
+	/// Exceptions from RetryStoppedAsync are shown as an error, and finally only clears _busy. A null
 	/// result means success; otherwise the returned text is shown as an error. The list reloads
 	/// after either result.
 	/// </summary>
@@ -530,6 +530,11 @@ public class ApiloReceiptSettings : ComponentBase, IDisposable
 			_message = problem ?? "Paragon wrócił do kolejki i wydrukuje się w najbliższym obiegu.";
 			_confirmId = null;
 			await LoadStoppedAsync();
+		}
+		catch (Exception ex)
+		{
+			_message = $"Nie udało się ponownie wydrukować paragonu: {ex.Message}";
+			_messageIsError = true;
 		}
 		finally
 		{
