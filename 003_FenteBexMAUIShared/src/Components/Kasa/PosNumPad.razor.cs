@@ -167,6 +167,7 @@ public class PosNumPad : ComponentBase
 
     private async Task Back()
     {
+        if (Disabled) return;
         // Backspace also counts as the first key, so it edits the existing value instead of
         // clearing it.
         _touched = true;
