@@ -161,9 +161,12 @@ public class PrinterMemoryReceiptInfo : ComponentBase, IDisposable
     /// </summary>
     protected override async Task OnParametersSetAsync()
     {
+        var requestedId = ReceiptId;
         try
         {
-            docs = await Memory.GetForReceiptAsync(ReceiptId, _cts.Token);
+            var result = await Memory.GetForReceiptAsync(requestedId, _cts.Token);
+            if (requestedId == ReceiptId)
+                docs = result;
         }
         catch (OperationCanceledException)
         {
@@ -173,7 +176,8 @@ public class PrinterMemoryReceiptInfo : ComponentBase, IDisposable
         {
             // Any failure is shown as "no data", not as an error, so the surrounding page keeps
             // working.
-            docs = Array.Empty<PrinterMemoryDocument>();
+            if (requestedId == ReceiptId)
+                docs = Array.Empty<PrinterMemoryDocument>();
         }
     }
 
