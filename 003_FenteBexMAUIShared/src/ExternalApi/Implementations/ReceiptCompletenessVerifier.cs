@@ -91,10 +91,11 @@ internal sealed class ReceiptCompletenessVerifier
             catch (Exception ex)
             {
                 _logger.LogWarning(ex,
-                    "{Marker} {Erp}: iteracja {Iteration}: pobranie sum nagłówków rzuciło wyjątek — {Count} paragonów idzie bez weryfikacji kompletności.",
+                    "{Marker} {Erp}: iteracja {Iteration}: pobranie sum nagłówków rzuciło wyjątek — {Count} paragonów WSTRZYMANYCH, nie trafiły na drukarkę i wrócą w kolejnym cyklu.",
                     MismatchMarker, _erp, iteration, pending.Count);
-                // Exceptions from the header query end verification. Only receipts already
-                // excluded are returned, so every remaining pending receipt goes on unverified.
+                // Exceptions from the header query end verification. Every remaining pending
+                // receipt is excluded too and comes back in a later cycle.
+                excluded.UnionWith(pending);
                 return excluded;
             }
 
