@@ -85,14 +85,17 @@ namespace FenteBex.MAUI.Shared.FiscalHelper
                         // Update without a duplicate-key tracking conflict for the same ReceiptId.
                         db.Entry(receipt).State = EntityState.Detached;
 
+                        await using var transaction = await db.Database.BeginTransactionAsync();
+
                         // Product rows are deleted first so that Update re-inserts exactly the
                         // caller's product list; rows the caller dropped would otherwise remain.
                         await db.Database.ExecuteSqlInterpolatedAsync($"DELETE FROM ReceiptProducts WHERE RECEIPTID = {rid}");
 
-                        // The raw DELETE and this save are not wrapped in one transaction, so a
-                        // failed save leaves the receipt without its products.
+                        // The raw DELETE and this save share one transaction, so a failed save
+                        // rolls back and the receipt keeps its products.
                         db.Update(rp);
                         await db.SaveChangesAsync();
+                        await transaction.CommitAsync();
                     }
                 }
                 catch (Exception ex)
