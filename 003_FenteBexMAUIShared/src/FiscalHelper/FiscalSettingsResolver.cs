@@ -219,6 +219,7 @@ namespace FenteBex.MAUI.Shared.FiscalHelper
         public async Task<SettingsSaveResult> ResumeAfterDailyReportPauseAsync(DateTime resumedAt, CancellationToken ct = default)
         {
             var userSettings = GetFiscalUserSettings();
+            userSettings.PrinterConnectionDetails.eParagonActive = _userSettings!.PrinterConnectionDetails!.eParagonActive;
             userSettings.PauseAfterDailyReportResumedAt = resumedAt;
             // preservePauseResumedAt is false here, so the new resume time is written instead of
             // being overwritten by the stored one.
@@ -234,6 +235,7 @@ namespace FenteBex.MAUI.Shared.FiscalHelper
         public async Task<SettingsSaveResult> SaveEReceiptLinkBrandStateAsync(string? brandId, int version, string hash, CancellationToken ct = default)
         {
             var userSettings = GetFiscalUserSettings();
+            userSettings.PrinterConnectionDetails.eParagonActive = _userSettings!.PrinterConnectionDetails!.eParagonActive;
             userSettings.EReceiptLinkBrandId = brandId;
             userSettings.EReceiptLinkBrandVersion = version;
             userSettings.EReceiptLinkBrandHash = hash;
@@ -247,6 +249,7 @@ namespace FenteBex.MAUI.Shared.FiscalHelper
         public async Task<SettingsSaveResult> SetDailyReportPaperlessAsync(bool paperless, CancellationToken ct = default)
         {
             var userSettings = GetFiscalUserSettings();
+            userSettings.PrinterConnectionDetails.eParagonActive = _userSettings!.PrinterConnectionDetails!.eParagonActive;
             userSettings.PrinterConnectionDetails.DailyReportPaperless = paperless;
             var result = await SaveCore(userSettings, SettingsChangeOrigin.Unknown, null, null,
                 preservePauseResumedAt: true, preserveLinkBrandState: true, ct, preservePaperless: false);
