@@ -568,6 +568,7 @@ namespace FenteBex.MAUI.Shared.Pages
                 settings.StoreInDatabase != originalSettings.StoreInDatabase ||
                 settings.StoreInDatabaseForDays != originalSettings.StoreInDatabaseForDays ||
                 settings.StoreImagesInDatabase != originalSettings.StoreImagesInDatabase ||
+                settings.PdfClassicEngine != originalSettings.PdfClassicEngine ||
                 settings.ErpProvider != originalSettings.ErpProvider ||
                 settings.DbServer != originalSettings.DbServer ||
                 settings.DbName != originalSettings.DbName ||
@@ -606,6 +607,7 @@ namespace FenteBex.MAUI.Shared.Pages
                 settings.ERPStripNonNumericFromOrderNumber != originalSettings.ERPStripNonNumericFromOrderNumber ||
                 settings.ERPOrderNumberSeparator != originalSettings.ERPOrderNumberSeparator ||
                 settings.ERPSkipInvoicesWithNip != originalSettings.ERPSkipInvoicesWithNip ||
+                settings.ERPNipReceiptsFrom != originalSettings.ERPNipReceiptsFrom ||
                 settings.ERPSkipWdtAndOssInvoices != originalSettings.ERPSkipWdtAndOssInvoices ||
                 settings.ERPSkipOmsUploadForInvoices != originalSettings.ERPSkipOmsUploadForInvoices ||
                 settings.DailyReportEnabled != originalSettings.DailyReportEnabled ||
@@ -626,7 +628,8 @@ namespace FenteBex.MAUI.Shared.Pages
                 settings.PrinterConnectionDetails.SerialPort != originalSettings.PrinterConnectionDetails.SerialPort ||
                 settings.PrinterConnectionDetails.SerialPortSpeed != originalSettings.PrinterConnectionDetails.SerialPortSpeed ||
                 settings.PrinterConnectionDetails.Handshake != originalSettings.PrinterConnectionDetails.Handshake ||
-                settings.PrinterConnectionDetails.eParagonActive != originalSettings.PrinterConnectionDetails.eParagonActive;
+                settings.PrinterConnectionDetails.eParagonActive != originalSettings.PrinterConnectionDetails.eParagonActive ||
+                settings.PrinterConnectionDetails.eParagonServer != originalSettings.PrinterConnectionDetails.eParagonServer;
 
             // Podświetl wszystkie sekcje ze zmianami (te kwalifikujące i pozostałe) —
             // zębatka sekcji świeci solidnie, podsekcja punktem w nagłówku rodzica.
