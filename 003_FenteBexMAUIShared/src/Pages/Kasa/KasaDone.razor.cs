@@ -36,6 +36,7 @@ public class KasaDone : ComponentBase, IAsyncDisposable
     [Parameter] public int AutoReturnSeconds { get; set; } = 8;
 
     private readonly CancellationTokenSource _cts = new();
+    private CancellationTokenSource? _run;
     private PosReceiptStatus? _status;
     private string?           _qrSvg;
     private bool              _linksEnabled;
@@ -289,8 +290,10 @@ public class KasaDone : ComponentBase, IAsyncDisposable
         // Ustawienie czytane RAZ.
         try { _linksEnabled = !Paper && Links.LinksEnabled; } catch { _linksEnabled = false; }
 
-        // Fire-and-forget; the loop stops through _cts when the component is disposed.
-        _ = RunAsync(ReceiptId, _cts.Token);
+        // Fire-and-forget; the loop stops through _run when ReceiptId changes or the component is disposed.
+        _run?.Cancel(); _run?.Dispose();
+        _run = CancellationTokenSource.CreateLinkedTokenSource(_cts.Token);
+        _ = RunAsync(ReceiptId, _run.Token);
     }
 
     /// <summary>
@@ -313,12 +316,14 @@ public class KasaDone : ComponentBase, IAsyncDisposable
                 if (tick < 30 && !_pollingDone)
                 {
                     var status = await Reader.StatusAsync(receiptId, ct);
+                    ct.ThrowIfCancellationRequested();
                     _status = status;
 
                     // The link is fetched until one arrives; after that only the status is
                     // re-read.
                     bool takeLink = _linksEnabled && _qrSvg == null;
                     string? link = takeLink ? await Links.GetLinkAsync(receiptId, ct) : null;
+                    ct.ThrowIfCancellationRequested();
 
                     if (link != null)
                     {
@@ -370,5 +375,5 @@ public class KasaDone : ComponentBase, IAsyncDisposable
     /// Cancelling ends RunAsync; it may next touch the disposed source, which RunAsync also
     /// swallows.
     /// </summary>
-    public ValueTask DisposeAsync() { _cts.Cancel(); _cts.Dispose(); return ValueTask.CompletedTask; }
+    public ValueTask DisposeAsync() { _cts.Cancel(); _run?.Dispose(); _cts.Dispose(); return ValueTask.CompletedTask; }
 }
