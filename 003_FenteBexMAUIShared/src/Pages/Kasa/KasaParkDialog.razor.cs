@@ -26,7 +26,7 @@ public class KasaParkDialog : ComponentBase
     /// </summary>
     private async Task Key(KeyboardEventArgs e)
     {
-        if (e.Key == "Enter") await OnPark.InvokeAsync(_name);
+        if (e.Key == "Enter" && !Busy) await OnPark.InvokeAsync(_name);
     }
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
