@@ -279,6 +279,10 @@ public class ManagerHome : ComponentBase, IDisposable
         catch (OperationCanceledException)
         {
         }
+        catch (Exception ex)
+        {
+            Log.LogWarning(ex, "Kasa|Nie udało się wczytać podsumowań kafli");
+        }
     }
 
     /// <summary>
