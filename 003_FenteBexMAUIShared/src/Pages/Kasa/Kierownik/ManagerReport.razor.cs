@@ -289,7 +289,8 @@ public class ManagerReport : ComponentBase, IDisposable
     {
         // A cancelled load is swallowed so that disposing the page mid-load raises nothing.
         // _report then keeps its previous value, which is null after a day change.
-        try { _report = await Report.ForDayAsync(_day, _cts.Token); }
+        var day = _day;
+        try { var report = await Report.ForDayAsync(day, _cts.Token); if (day == _day) _report = report; }
         catch (OperationCanceledException) { }
     }
 
