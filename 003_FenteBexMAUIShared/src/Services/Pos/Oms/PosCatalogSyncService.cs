@@ -548,9 +548,12 @@ public sealed class PosCatalogSyncService : IAsyncDisposable, IDisposable
             Set(existing.Ean, ean, v => existing.Ean = v);
             Set(existing.Stock, item.Stock, v => existing.Stock = v);
             // A URL different from the stored one (null counted as "") is a change and marks the
-            // row updated.
+            // row updated. A picture fetched from the old URL is dropped so the download step
+            // fetches the new one; a picture set by hand (no stored URL) stays.
             if (imageUrl is not null && imageUrl != (existing.ImageUrl ?? ""))
             {
+                if (!string.IsNullOrEmpty(existing.ImageUrl))
+                    existing.ImagePath = null;
                 existing.ImageUrl = imageUrl;
                 changed = true;
             }
