@@ -491,7 +491,7 @@ public sealed class PosOmsOrderService
             .Where(o => o.State == PosOmsOrderState.Created
                 && o.FilesSentAt == null
                 && o.OmsOrderId != null
-                && o.CreatedAt >= since)
+                && o.UpdatedAt >= since)
             .OrderBy(o => o.Id)
             .Take(20)
             .ToListAsync(ct).ConfigureAwait(false);
