@@ -259,7 +259,14 @@ public sealed class PosCartState(ReceiptIssuingService issuing, PosNumberService
         PosTotals totals = PosCartCalculator.Compute(Cart);
         log.LogInformation("Kasa|{Order}|Paragon {ReceiptId}: {Status}, numer {Number}, kwota {Total} zł, kasjer {Cashier}",
             OrderNumber, ReceiptId, result.Status, result.FiscalNumber, totals.ToPay, Cart.CashierName);
-        if (result.IsIssued) await AuditIssuedAsync(totals).ConfigureAwait(false);
+        if (result.IsIssued)
+        {
+            try { await AuditIssuedAsync(totals).ConfigureAwait(false); }
+            catch (Exception ex)
+            {
+                log.LogError(ex, "Kasa|{ReceiptId}|Nie udało się zapisać wpisu audytu paragonu", ReceiptId);
+            }
+        }
         return new PosIssueAttempt([], result, false);
     }
 
