@@ -38,6 +38,7 @@ public sealed class PosCatalogSnapshot
     {
         // 1. Kategorie (wszystkie produkty wskazujące na kategorię wrócą)
         var categoryMap = new Dictionary<int, int>(); // snapshot.Id -> realId
+        var restoredCategories = new List<(PosCategory Snap, PosCategory Category)>();
         // Loaded tracked so the property assignments below are saved as updates.
         var currentCategories = await db.PosCategories.ToListAsync(ct).ConfigureAwait(false);
         foreach (var c in currentCategories.Where(c => Categories.All(s => s.Id != c.Id)))
@@ -47,23 +48,25 @@ public sealed class PosCatalogSnapshot
             // A snapshot category missing from the database is added as new and gets a fresh Id,
             // not its snapshot Id.
             var c = currentCategories.FirstOrDefault(x => x.Id == s.Id) ?? db.PosCategories.Add(new PosCategory()).Entity;
+            if (!currentCategories.Contains(c)) restoredCategories.Add((s, c));
             c.Name = s.Name; c.Color = s.Color; c.Icon = s.Icon; c.SortOrder = s.SortOrder; c.IsArchived = s.IsArchived;
         }
         await db.SaveChangesAsync(ct).ConfigureAwait(false);
-        // Re-added categories are found again by Name and SortOrder, so two snapshot categories
-        // sharing both resolve to the same row.
+        // Re-added categories are matched to their snapshot entry by reference.
         foreach (var s in Categories)
             categoryMap[s.Id] = currentCategories.FirstOrDefault(x => x.Id == s.Id)?.Id
-                ?? db.PosCategories.Local.First(x => x.Name == s.Name && x.SortOrder == s.SortOrder).Id;
+                ?? restoredCategories.First(x => x.Snap == s).Category.Id;
 
         // 2. Grupy modyfikatorów + opcje
         var groupMap = new Dictionary<int, int>();
+        var restoredGroups = new List<(PosModifierGroup Snap, PosModifierGroup Group)>();
         var currentGroups = await db.PosModifierGroups.Include(g => g.Options).ToListAsync(ct).ConfigureAwait(false);
         foreach (var g in currentGroups.Where(g => Groups.All(s => s.Id != g.Id)))
             db.PosModifierGroups.Remove(g);
         foreach (var s in Groups)
         {
             var g = currentGroups.FirstOrDefault(x => x.Id == s.Id) ?? db.PosModifierGroups.Add(new PosModifierGroup()).Entity;
+            if (!currentGroups.Contains(g)) restoredGroups.Add((s, g));
             g.Name = s.Name; g.Required = s.Required; g.Min = s.Min; g.Max = s.Max; g.SortOrder = s.SortOrder;
             foreach (var o in g.Options.Where(o => s.Options.All(so => so.Id != o.Id)).ToList())
                 g.Options.Remove(o);
@@ -78,10 +81,10 @@ public sealed class PosCatalogSnapshot
             groupMap[s.Id] = 0; // placeholder, za chwilę
         }
         await db.SaveChangesAsync(ct).ConfigureAwait(false);
-        // Re-added groups are matched by Name alone.
+        // Re-added groups are matched to their snapshot entry by reference.
         foreach (var s in Groups)
             groupMap[s.Id] = currentGroups.FirstOrDefault(x => x.Id == s.Id)?.Id
-                ?? db.PosModifierGroups.Local.First(x => x.Name == s.Name).Id;
+                ?? restoredGroups.First(x => x.Snap == s).Group.Id;
 
         // 3. Produkty (nowe dostają nowe Id!)
         var productMap = new Dictionary<int, int>();
