@@ -441,6 +441,7 @@ public sealed partial class PosImportService
                 if (int.TryParse(order.Replace(" ", ""), NumberStyles.Integer, CultureInfo.InvariantCulture, out int sortOrder)
                     || PosImportText.TryParseDecimal(order, out decimal orderValue)
                        && orderValue == decimal.Truncate(orderValue)
+                       && orderValue >= int.MinValue && orderValue <= int.MaxValue
                        && (sortOrder = (int)orderValue) == orderValue)
                     target.SortOrder = sortOrder;
                 else
