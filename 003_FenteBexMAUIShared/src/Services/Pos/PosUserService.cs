@@ -116,10 +116,10 @@ public sealed class PosUserService(
         if (all.Any(u => u.Id != input.Id.GetValueOrDefault() && u.IsActive && string.Equals(u.Name, name, StringComparison.CurrentCultureIgnoreCase)))
             return PosResult<PosUser>.Fail("Użytkownik o tej nazwie już jest.");
 
-        // PIN uniqueness can only be checked by verifying the candidate against every active
-        // user's salted hash. The cost therefore grows with the number of users times the
-        // configured iterations.
-        if (input.Pin is not null && all.Any(u => u.Id != input.Id.GetValueOrDefault() && u.IsActive
+        // PIN uniqueness can only be checked by verifying the candidate against every user's
+        // salted hash, disabled accounts included, so that enabling one later cannot collide.
+        // The cost therefore grows with the number of users times the configured iterations.
+        if (input.Pin is not null && all.Any(u => u.Id != input.Id.GetValueOrDefault()
                                                   && PosPinHasher.Verify(input.Pin, u.PinHash, u.PinSalt, u.PinIterations)))
             return PosResult<PosUser>.Fail("Ten PIN ma już inna osoba — wybierz inny.");
 
@@ -195,7 +195,7 @@ public sealed class PosUserService(
             return PosResult<PosUser>.Fail("Nie ma takiego kierownika.");
         // PIN jest unikalny na cały system (logowanie samym PIN-em sprawdza wszystkich, żeby wiedzieć kto
         // wchodzi) — więc nie wolno ustawić PIN-u, który ma już ktoś inny.
-        if (all.Any(u => u.Id != managerId && u.IsActive
+        if (all.Any(u => u.Id != managerId
                          && PosPinHasher.Verify(newPin, u.PinHash, u.PinSalt, u.PinIterations)))
             return PosResult<PosUser>.Fail("Ten PIN ma już inna osoba — wybierz inny.");
 
