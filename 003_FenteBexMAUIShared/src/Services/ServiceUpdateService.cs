@@ -313,7 +313,7 @@ Get-ChildItem -Path $SourceDir -Recurse -File | ForEach-Object {{
         if (-not (Test-Path $targetDir)) {{
             New-Item -ItemType Directory -Path $targetDir -Force | Out-Null
         }}
-        Copy-Item $_.FullName $targetFile -Force
+        Copy-Item $_.FullName $targetFile -Force -ErrorAction Stop
         $fileCount++
     }} catch {{
         $errors += ""Blad kopiowania $relativePath : $_""
