@@ -139,7 +139,7 @@ public class VersionCheckService
             };
             
             Process.Start(processStartInfo);
-            return false;
+            return true;
         }
         catch (Exception ex)
         {
