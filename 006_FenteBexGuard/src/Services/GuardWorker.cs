@@ -597,13 +597,16 @@ public sealed class GuardWorker : IDisposable
                 var pending = panelDue
                     ? await guardSelfUpdate.CheckAndDownloadAsync(cfg.UseBeta, ct: ct).ConfigureAwait(false)
                     : null;
-                // A version already reported is skipped. Without this check, GuardUpdateDownloaded
-                // and the swap would fire again on every cycle.
-                if (!string.IsNullOrEmpty(pending) && pending != PendingGuardVersion)
+                // A version already reported is not announced again; the swap below is still
+                // tried whenever its conditions hold.
+                if (!string.IsNullOrEmpty(pending))
                 {
-                    PendingGuardVersion = pending;
-                    try { GuardUpdateDownloaded?.Invoke(pending); }
-                    catch (Exception ex) { Logger.Log("GuardWorker.GuardUpdateDownloaded", ex); }
+                    if (pending != PendingGuardVersion)
+                    {
+                        PendingGuardVersion = pending;
+                        try { GuardUpdateDownloaded?.Invoke(pending); }
+                        catch (Exception ex) { Logger.Log("GuardWorker.GuardUpdateDownloaded", ex); }
+                    }
 
                     var lastForce = LastUpdateCheck?.ForceUpdate ?? false;
                     var night = IsInsideNightWindow(DateTime.Now, cfg.ServiceUpdateCheckHour, cfg.ServiceUpdateCheckMinute);
