@@ -48,15 +48,14 @@ public sealed class ApiUsageLog(ILogger<ApiUsageLog> log, TimeProvider time)
         {
             DateTimeOffset now = time.GetUtcNow();
 
-            // Drop entries older than a minute with nothing suppressed, so the dictionary
+            // Drop entries older than a minute, so the dictionary
             // cannot grow with every scanned address that tries to connect.
             if (_rejections.Count > 1000)
             {
-                // Pruning runs only above 1000 entries. Entries with a nonzero suppressed count
-                // are kept, so that count can still be reported at that key's next logged
-                // rejection.
+                // Pruning runs only above 1000 entries. A pruned entry's suppressed count is
+                // dropped with it and is not reported later.
                 foreach (var quiet in _rejections
-                    .Where(x => x.Value.Suppressed == 0 && now - x.Value.At >= TimeSpan.FromMinutes(1))
+                    .Where(x => now - x.Value.At >= TimeSpan.FromMinutes(1))
                     .Select(x => x.Key)
                     .ToList())
                 {
