@@ -25,7 +25,7 @@ public static class AddressParser {
 	// Oznaczenie lokalu po numerze budynku ("31 m. 1", "31 lok 1", "31 mieszkanie 1")
 	// zamieniane jest na separator "/" ("31/1").
 	private static readonly Regex FlatSeparator = new Regex(
-		@"(?<=\d)\s*(?:m|lok|mieszk|mieszkanie|lokal)\.?\s+(?=[\dA-Za-z])",
+		@"(?<=\d[A-Za-z]?)\s*(?:m|lok|mieszk|mieszkanie|lokal)\.?\s+(?=[\dA-Za-z])",
 		RegexOptions.IgnoreCase | RegexOptions.Compiled
 	);
 
