@@ -6,8 +6,6 @@ namespace CalmeZa.Shared {
     /// </summary>
     public static class AddressParser {
         public static (string Street, string HouseNumber, string FlatNumber) Split(string? address) {
-            // This guard also guarantees at least one token below, so tokens[^1] cannot run past
-            // the array.
             if (string.IsNullOrWhiteSpace(address)) return ("", "", "");
 
             // Normalise flat notations BEFORE splitting the trailing number so a polish
@@ -22,6 +20,8 @@ namespace CalmeZa.Shared {
 
             // Commas split tokens as well, so "Polna,3" still isolates "3" as the last token.
             var tokens = normalised.Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries);
+            // Commas alone leave no token, so tokens[^1] below would run past the array.
+            if (tokens.Length == 0) return ("", "", "");
             // Trailing commas and dots are trimmed only from the last token, so "3." still counts
             // as a number.
             var last = tokens[^1].Trim(',', '.');
