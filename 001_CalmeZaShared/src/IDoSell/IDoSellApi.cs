@@ -64,21 +64,25 @@ namespace CalmeZa.Shared.IDoSell
 			callsCounterKey = baseUrl;
 			if (!string.IsNullOrEmpty(apiName))
 				callsCounterKey += "|" + apiName;
-			if (!calls.ContainsKey(callsCounterKey))
-				calls[callsCounterKey] = new List<DateTime>();
+			lock (calls)
+				if (!calls.ContainsKey(callsCounterKey))
+					calls[callsCounterKey] = new List<DateTime>();
 		}
 
 
 		public int GetCurrentApiUsage()
 		{
-			if (!calls.ContainsKey(callsCounterKey))
-				return 0;
+			lock (calls)
+			{
+				if (!calls.ContainsKey(callsCounterKey))
+					return 0;
 
-			// Only calls from the last 60 seconds count toward the limit.
-			calls[callsCounterKey].RemoveAll(x => x < DateTime.Now.AddSeconds(-60));
-			if (!calls.ContainsKey(callsCounterKey))
-				return -1;
-			return calls[callsCounterKey].Count;
+				// Only calls from the last 60 seconds count toward the limit.
+				calls[callsCounterKey].RemoveAll(x => x < DateTime.Now.AddSeconds(-60));
+				if (!calls.ContainsKey(callsCounterKey))
+					return -1;
+				return calls[callsCounterKey].Count;
+			}
 		}
 		public void SetApiDetails(string tokenApi, int callsPerMinute, string apiName, string _baseUrl, bool extendedLogs = false)
 		{
@@ -273,12 +277,12 @@ namespace CalmeZa.Shared.IDoSell
 		{
 			// Waits in 3 second steps until no more than the limit of calls fall in the last 60
 			// seconds.
-			while (calls[callsCounterKey].Count > _callsLimitPerMinute)
+			while (GetCallsCount() > _callsLimitPerMinute)
 			{
-				calls[callsCounterKey].RemoveAll(x => x < DateTime.Now.AddSeconds(-60));
-				if (calls[callsCounterKey].Count > _callsLimitPerMinute)
+				lock (calls) calls[callsCounterKey].RemoveAll(x => x < DateTime.Now.AddSeconds(-60));
+				if (GetCallsCount() > _callsLimitPerMinute)
 				{
-					_logger?.LogInformation($"{_apiName} Zbyt dużo zapytań do idosell {calls[callsCounterKey].Count}/{_callsLimitPerMinute}");
+					_logger?.LogInformation($"{_apiName} Zbyt dużo zapytań do idosell {GetCallsCount()}/{_callsLimitPerMinute}");
 					await Task.Delay(3000);
 				}
 			}
@@ -298,22 +302,26 @@ namespace CalmeZa.Shared.IDoSell
 		}
 
 		/// <summary>
-		/// Static so call timestamps are shared by all instances in the process; the lists are not
-		/// locked.
+		/// Static so call timestamps are shared by all instances in the process; every access locks
+		/// the dictionary.
 		/// </summary>
 		private static Dictionary<string, List<DateTime>> calls = new();
+		private int GetCallsCount()
+		{
+			lock (calls) return calls[callsCounterKey].Count;
+		}
 		private async Task<RestResponse<T>> ExecuteRequestThrotled<T>(RestClient client, RestRequest request)
 		{
 			await ThrotleRequest();
 			// The call is recorded before it is sent, so failed attempts and retries also count
 			// toward the limit.
-			calls[callsCounterKey].Add(DateTime.Now);
+			lock (calls) calls[callsCounterKey].Add(DateTime.Now);
 			return await client.ExecuteAsync<T>(request);
 		}
 		private async Task<RestResponse> ExecuteRequestThrotled(RestClient client, RestRequest request)
 		{
 			await ThrotleRequest();
-			calls[callsCounterKey].Add(DateTime.Now);
+			lock (calls) calls[callsCounterKey].Add(DateTime.Now);
 			return await client.ExecuteAsync(request);
 		}
 		private RestClient GetClient(bool forceRefresh = false)
