@@ -105,6 +105,10 @@ public class DatabaseTools
                 return;
             }
 
+            // The delete, header update and re-insert share one transaction, so a failed save
+            // rolls back and the receipt keeps its products.
+            await using var transaction = await db.Database.BeginTransactionAsync();
+
             // delete old products
             await db.ReceiptProducts
                 .Where(x => x.ReceiptId == rp.ReceiptId)
@@ -147,6 +151,7 @@ public class DatabaseTools
             // so only these inserts are pending when SaveChangesAsync runs.
             db.ReceiptProducts.AddRange(rp.Products);
             await db.SaveChangesAsync();
+            await transaction.CommitAsync();
         }
         catch (Exception e)
         {
