@@ -162,7 +162,7 @@ public class PosPinPad : ComponentBase
     /// <summary>Usuwa ostatnią cyfrę.</summary>
     private void Back()
     {
-        if (_pin.Length > 0) _pin = _pin[..^1];
+        if (!Disabled && _pin.Length > 0) _pin = _pin[..^1];
     }
 
     /// <summary>„OK” — wysyła PIN, gdy ma co najmniej 4 cyfry.</summary>
