@@ -3,6 +3,7 @@ using FenteBex.MAUI.Shared.Data;
 using FenteBex.MAUI.Shared.Layout;
 using FenteBex.MAUI.Shared.Pages.Kasa;
 using FenteBex.MAUI.Shared.Services.Pos;
+using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -65,6 +66,15 @@ public sealed class KasaPageTests : IAsyncLifetime
         Assert.Contains("Ania", kasa.Find("#kasa-cashier").TextContent);
         kasa.FindAll(".k-tile").Single(t => t.TextContent.Contains("Kawa")).Click();
         kasa.WaitForAssertion(() => Assert.Contains("12,50 zł", kasa.Find("#kasa-to-pay").TextContent));
+    }
+
+    [Fact]
+    public void Enter_in_the_park_name_box_does_not_park_again_while_parking()
+    {
+        var parks = 0;
+        var dialog = _ctx.Render<KasaParkDialog>(p => p.Add(d => d.Busy, true).Add(d => d.OnPark, (string _) => parks++));
+        dialog.Find("#kasa-park-name").KeyDown(new KeyboardEventArgs { Key = "Enter" });
+        Assert.Equal(0, parks);
     }
 
     public async Task DisposeAsync()

@@ -59,6 +59,8 @@ public sealed class PosLoginTests : IDisposable
         Assert.False((await users.SaveAsync(new PosUserInput { Name = "Bartek", Pin = "5555" }, manager, default)).Ok);
         var saved = await users.SaveAsync(new PosUserInput { Name = "Bartek", Pin = "123456", IsActive = false }, manager, default);
         Assert.Equal(PosLoginStatus.Disabled, (await users.LoginAsync(saved.Value!.Id, "123456", default)).Status);
+        // PIN wyłączonego konta też jest zajęty — po ponownym włączeniu dwie osoby miałyby ten sam PIN.
+        Assert.False((await users.SaveAsync(new PosUserInput { Name = "Celina", Pin = "123456" }, manager, default)).Ok);
     }
 }
 
@@ -197,6 +199,15 @@ public sealed class PosImportTests : IDisposable
         Assert.All(preview.Rows.Skip(2), r => Assert.Equal(PosImportRowStatus.Error, r.Status));
         Assert.False(preview.CanCommit);
         Assert.Contains("Brak kolumny", (await Preview("Cena;VAT\n1;23\n")).FileErrors.Single());
+    }
+
+    [Fact]
+    public async Task Order_beyond_int_range_is_skipped_with_a_warning()
+    {
+        using var preview = await Preview("Nazwa;Cena brutto;VAT;Kod;Kolejność\nKawa;12,50;23;K1;3000000000\n");
+        var row = preview.Rows.Single();
+        Assert.Equal(PosImportRowStatus.New, row.Status);
+        Assert.True(row.HasWarnings);
     }
 }
 
