@@ -139,7 +139,7 @@ public partial class PosnetConnector
     private async Task<PrinterMemoryReadResult?> ReadElectronicCopy(PrinterMemoryQuery query, IProgress<PrinterMemoryProgress>? progress, string unique, CancellationToken ct)
     {
         // Without a factory the client connects to the printer's IP address on FSP port 2121.
-        using var fsp = FspClientFactory?.Invoke() ?? new PosnetFspClient(_printerConnectionDetails.IpAddress!, 2121);
+        using var fsp = FspClientFactory?.Invoke() ?? new PosnetFspClient(_printerConnectionDetails.IpAddress!, PosnetFspClient.Port);
         long last;
         // Only network, FSP server and "no documents" errors fall back to the buffer; other errors
         // propagate.

@@ -202,19 +202,19 @@ public partial class PosnetConnector(PrinterConnectionDetails printerConnectionD
 
             // Packaging is sent after the NIP and the discount. A negative quantity marks a
             // returned deposit, which gets ne1 and counts toward "om" in trend.
-            foreach (var productUjem in r.Products.Where(p => p.IsPackaging))
+            foreach (var packaging in r.Products.Where(p => p.IsPackaging))
             {
-                bool isReturn = productUjem.Quantity < 0;
+                bool isReturn = packaging.Quantity < 0;
                 // The quantity is rounded to a whole number before sending. For example, -2.5
                 // gives ilosc 3 as a return, and 0.4 gives 0, so that line is skipped.
-                int ilosc = (int)Math.Round(Math.Abs(productUjem.Quantity), MidpointRounding.AwayFromZero);
+                int ilosc = (int)Math.Round(Math.Abs(packaging.Quantity), MidpointRounding.AwayFromZero);
 
                 if (ilosc > 0)
                 {
                     // Uses the rounded quantity, while sumaOpakowan above used the raw quantity.
                     // With price 50 and quantity -2, lineValue is 100 and opakUjemne grows by 100.
-                    decimal lineValue = productUjem.PriceBrutto * ilosc;
-                    string nazwa = PrinterText.Clean(string.IsNullOrEmpty(productUjem.Sku) ? productUjem.Name : (string.IsNullOrEmpty(productUjem.Name) ? productUjem.Sku : productUjem.Name + " (" + productUjem.Sku + ")"));
+                    decimal lineValue = packaging.PriceBrutto * ilosc;
+                    string nazwa = PrinterText.Clean(string.IsNullOrEmpty(packaging.Sku) ? packaging.Name : (string.IsNullOrEmpty(packaging.Name) ? packaging.Sku : packaging.Name + " (" + packaging.Sku + ")"));
                     // The description is capped at 40 characters, and any spaces left at the cut
                     // are trimmed.
                     if (nazwa.Length > 40)
@@ -225,7 +225,7 @@ public partial class PosnetConnector(PrinterConnectionDetails printerConnectionD
 
                     var parameters = new List<string>
                     {
-                        "pr" + $"{productUjem.PriceBrutto:0}",
+                        "pr" + $"{packaging.PriceBrutto:0}",
                         $"il{ilosc}",
                         "wa" + $"{lineValue:0}",
                         "de" + nazwa
@@ -353,13 +353,13 @@ public partial class PosnetConnector(PrinterConnectionDetails printerConnectionD
         }
         catch (Exception ex)
         {
-            string receiptNumber = "Zamówienie " + r.OrderNumber + (string.IsNullOrEmpty(lastPosition) ? "" : ", pozycja: " + lastPosition) + " | ";
+            string prefix = "Zamówienie " + r.OrderNumber + (string.IsNullOrEmpty(lastPosition) ? "" : ", pozycja: " + lastPosition) + " | ";
             var connectionException = FindInChain<PrinterConnectionException>(ex);
             var busyException = FindInChain<PrinterBusyException>(ex);
             // The acknowledged stage is checked first, regardless of the exception type, because
             // after trend the receipt must never be reported as not printed.
             if (stage == ReceiptStage.EndAcknowledged)
-                await HandleFailureAfterAcknowledgedEnd(r, ret, receiptNumber, ex, connectionException != null, baseline, edocHandle);
+                await HandleFailureAfterAcknowledgedEnd(r, ret, prefix, ex, connectionException != null, baseline, edocHandle);
             else if (connectionException != null)
             {
                 // Before trinit nothing fiscal has started on the printer, so the receipt can
@@ -367,7 +367,7 @@ public partial class PosnetConnector(PrinterConnectionDetails printerConnectionD
                 if (stage is ReceiptStage.Preflight or ReceiptStage.IdzSet)
                 {
                     _logger?.LogWarning("Drukarka zerwała połączenie przed rozpoczęciem paragonu dla zamówienia {OrderNumber} — paragon NIE został wystawiony, ponowię później. {Reason}", r.OrderNumber, ShortReason(connectionException));
-                    SetNotPrinted(ret, receiptNumber + "Utracono połączenie z drukarką przed rozpoczęciem paragonu — paragon nie został wystawiony (" + ShortReason(connectionException) + ")");
+                    SetNotPrinted(ret, prefix + "Utracono połączenie z drukarką przed rozpoczęciem paragonu — paragon nie został wystawiony (" + ShortReason(connectionException) + ")");
                 }
                 else
                 {
@@ -376,22 +376,22 @@ public partial class PosnetConnector(PrinterConnectionDetails printerConnectionD
                     bool cashUncertain = stage == ReceiptStage.EndSent;
                     _logger?.LogWarning("Drukarka zerwała połączenie w trakcie paragonu dla zamówienia {OrderNumber} (etap {Stage}) — sprawdzam w drukarce, czy paragon powstał. {Reason}", r.OrderNumber, stage, ShortReason(connectionException));
                     var resolved = await ResolveAfterConnectionLoss(r, baseline, edocHandle, cashUncertain);
-                    ApplyResolved(ret, resolved, receiptNumber);
+                    ApplyResolved(ret, resolved, prefix);
                 }
             }
             else if (busyException != null)
             {
                 _logger?.LogWarning("Drukarka nie jest gotowa do wystawienia paragonu dla zamówienia {OrderNumber}: {Reason} — ponowię później.", r.OrderNumber, busyException.Message);
-                SetNotPrinted(ret, receiptNumber + busyException.Message);
+                SetNotPrinted(ret, prefix + busyException.Message);
             }
             else
             {
-                string fullMessage = receiptNumber + ex.Message;
+                string fullMessage = prefix + ex.Message;
                 ret.Sucess = false;
                 ret.Outcome = PrintOutcome.Failed;
                 ret.Message = fullMessage;
                 if (DailyReportRequirement.FindCode(ex) is { } reportCode)
-                    DailyReportRequirement.Apply(ret, receiptNumber, reportCode);
+                    DailyReportRequirement.Apply(ret, prefix, reportCode);
                 _logger?.LogError("{Message}", ret.Message);
                 // A cancel is attempted only when a transaction may be open. If it fails,
                 // CheckConnection cancels the leftover transaction before the next receipt.
@@ -1080,14 +1080,13 @@ public partial class PosnetConnector(PrinterConnectionDetails printerConnectionD
 
             // wd "0" gives 56 characters, "1" and "2" give 40, and an unknown code gives 0. Any
             // failure returns 40.
-            int ret = value switch
+            return value switch
             {
                 "0" => 56,
                 "1" => 40,
                 "2" => 40,
                 _ => 0,
             };
-            return ret;
         }
         catch (Exception)
         {
@@ -1259,7 +1258,7 @@ public partial class PosnetConnector(PrinterConnectionDetails printerConnectionD
     /// Returns the interface number ("1" or "2") and its fields. PC1 is tried first. Errors while
     /// reading PC2 are ignored, and when neither matches the connection type PC1 is returned.
     /// </summary>
-    private async Task<(string state, string[] pc)> ReadActivePcInterface()
+    private async Task<(string interfaceNo, string[] pc)> ReadActivePcInterface()
     {
         string[] wanted = PcInterfaceTypes(_printerConnectionDetails.ConnectionType);
         string[] pc1 = ProcessResponse(await SendFrameAndGetResult(GetFrame("pccfgget", ["pi1"]), true));
@@ -1290,7 +1289,7 @@ public partial class PosnetConnector(PrinterConnectionDetails printerConnectionD
         try
         {
             OpenConnection();
-            var (state, pc) = await ReadActivePcInterface();
+            var (interfaceNo, pc) = await ReadActivePcInterface();
             // Code page "0" is already set, so nothing is written.
             if (pc.PosnetResponseFieldValue("cp") == "0")
                 return;
@@ -1300,7 +1299,7 @@ public partial class PosnetConnector(PrinterConnectionDetails printerConnectionD
 
             // The current priority, number and protocol id are sent back unchanged, so that only
             // the code page changes.
-            var parameters = new List<string> { "pi" + state, "pr" + priority, "cp0" };
+            var parameters = new List<string> { "pi" + interfaceNo, "pr" + priority, "cp0" };
             if (!string.IsNullOrEmpty(number))
                 parameters.Add("no" + number);
             if (!string.IsNullOrEmpty(idProt))
@@ -1537,7 +1536,7 @@ public partial class PosnetConnector(PrinterConnectionDetails printerConnectionD
             var r = ProcessResponse(resp);
 
             // Parsing wartości z odpowiedzi
-            var status = new TotalizerStatus
+            return new TotalizerStatus
             {
                 NextDailyReportNumber = ParseInt(r.PosnetResponseFieldValue("no")),
                 InvoiceTotalizerA = ParseTotalizer(r.PosnetResponseFieldValue("fa")) / 100,
@@ -1574,7 +1573,6 @@ public partial class PosnetConnector(PrinterConnectionDetails printerConnectionD
                 PtuRateF = ParseTotalizer(r.PosnetResponseFieldValue("vf")),
                 PtuRateG = ParseTotalizer(r.PosnetResponseFieldValue("vg"))
             };
-            return status;
         }
         catch (Exception e)
         {
