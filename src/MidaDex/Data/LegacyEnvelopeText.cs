@@ -60,10 +60,10 @@ internal static class LegacyEnvelopeText
         // Brotli never expands incompressible input beyond this envelope slack; this
         // bounds the Base64 string allocation before it is materialized.
         if (base64.Length > 22_369_624) return false;
-        byte[] gzip;
+        byte[] compressed;
         try
         {
-            gzip = Convert.FromBase64String(base64.ToString());
+            compressed = Convert.FromBase64String(base64.ToString());
         }
         catch (FormatException)
         {
@@ -76,8 +76,8 @@ internal static class LegacyEnvelopeText
         // Rejecting unconsumed input or a short write makes the declared length exact, and
         // trailing bytes after the compressed stream also fail.
         using (var decoder = new BrotliDecoder())
-        if (decoder.Decompress(gzip, bytes, out int consumed, out int written) != OperationStatus.Done
-            || consumed != gzip.Length || written != decodedLength) return false;
+        if (decoder.Decompress(compressed, bytes, out int consumed, out int written) != OperationStatus.Done
+            || consumed != compressed.Length || written != decodedLength) return false;
 
         // The digest is taken over the decompressed bytes, and hex of either case is accepted.
         if (!expectedHash.Equals(Convert.ToHexString(SHA256.HashData(bytes)), StringComparison.OrdinalIgnoreCase)) return false;

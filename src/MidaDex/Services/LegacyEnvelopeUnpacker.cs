@@ -69,7 +69,7 @@ internal static class LegacyEnvelopeUnpacker
                 // Rows inserted after the pass starts have Id above maxId and are left for the
                 // next pass.
                 Add(select, "$max", maxId);
-                Add(select, "$p", "\u001EABLogs:");
+                Add(select, "$p", LegacyEnvelopeText.Prefix);
                 Add(select, "$n", batchRows);
                 await using var rdr = await select.ExecuteReaderAsync(ct);
                 while (await rdr.ReadAsync(ct))

@@ -119,7 +119,7 @@ internal sealed class LogFlushService : BackgroundService
                 busy.CommandText = "PRAGMA busy_timeout=5000;";
                 await busy.ExecuteNonQueryAsync(stoppingToken);
             }
-            var unpack = await LegacyEnvelopeUnpacker.RunAsync(conn, stoppingToken, 500);
+            var unpack = await LegacyEnvelopeUnpacker.RunAsync(conn, stoppingToken, LegacyEnvelopeUnpacker.MaxBatchRows);
             if (unpack.Unpacked > 0)
             {
                 Console.WriteLine($"[MidaDex] Rozpakowano {unpack.Unpacked} starych skompresowanych wpisów dziennika do zwykłego tekstu.");
