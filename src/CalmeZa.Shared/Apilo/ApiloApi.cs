@@ -266,16 +266,12 @@ public class ApiloApi
 	    await ThrotleRequest();
 		// The call is recorded before it is sent, so failed calls and retries count toward the
 		// limit.
-	    var resp = await client.ExecuteAsync<T>(request);
-
-	    return resp;
+	    return await client.ExecuteAsync<T>(request);
     }
     private async Task<RestResponse> ExecuteRequestThrotled(RestClient client, RestRequest request)
     {
 	    await ThrotleRequest();
-	    var resp = await client.ExecuteAsync(request);
-
-	    return resp;
+	    return await client.ExecuteAsync(request);
     }
     #endregion
 

@@ -148,9 +148,9 @@ namespace CalmeZa.Shared.Baselinker
         {
             // Updates are split into batches of 999 products, and each batch is its own request
             // with its own retry and throttling.
-            foreach (var chunk2 in updateList.Chunk(999))
+            foreach (var chunk in updateList.Chunk(999))
             {
-                await UpdateInventoryProductsStock(chunk2.ToDictionary(x => x.Key, x => x.Value), inventoryId, ct);
+                await UpdateInventoryProductsStock(chunk.ToDictionary(x => x.Key, x => x.Value), inventoryId, ct);
             }
         }
         private async Task<UpdateInventoryProductsResponse> UpdateInventoryProductsStock(Dictionary<long, Dictionary<string, decimal>> updateList, int inventoryId, CancellationToken ct = default)
@@ -164,9 +164,9 @@ namespace CalmeZa.Shared.Baselinker
         }
         public async Task UpdateAllInventoryProductsPrices(Dictionary<long, Dictionary<string, decimal>> updateList, int inventoryId, CancellationToken ct = default)
         {
-            foreach (var chunk2 in updateList.Chunk(999))
+            foreach (var chunk in updateList.Chunk(999))
             {
-                await UpdateInventoryProductsPrices(chunk2.ToDictionary(x => x.Key, x => x.Value), inventoryId, ct);
+                await UpdateInventoryProductsPrices(chunk.ToDictionary(x => x.Key, x => x.Value), inventoryId, ct);
             }
         }
 
@@ -396,16 +396,16 @@ namespace CalmeZa.Shared.Baselinker
             var req = CreateRequest("addOrderInvoiceFile", new { invoice_id = invoiceId, invoice = pdfInBase64, external_invoice_number = externalInvoiceNumber });
             return await ExecuteWithRetry<AddOrderInvoiceFileResponse>(req, ct).ContinueWith(t => t.Result?.Status == "SUCCESS");
         }
-        public async Task<bool> AddOrderReceiptFile(long reciptId, string pdfInBase64, string externalInvoiceNumber, CancellationToken ct = default)
+        public async Task<bool> AddOrderReceiptFile(long receiptId, string pdfInBase64, string externalReceiptNumber, CancellationToken ct = default)
         {
             // The "data:" prefix is added without checking, so input that already carries it ends
             // up with a doubled prefix.
-            var req = CreateRequest("addOrderReceiptFile", new { receipt_id = reciptId, receipt = "data:"+pdfInBase64, external_receipt_number = externalInvoiceNumber });
+            var req = CreateRequest("addOrderReceiptFile", new { receipt_id = receiptId, receipt = "data:"+pdfInBase64, external_receipt_number = externalReceiptNumber });
             return await ExecuteWithRetry<AddOrderInvoiceFileResponse>(req, ct).ContinueWith(t => t.Result?.Status == "SUCCESS");
         }
 
         /// <summary>
-        /// Znajduje paragon przypisany do zamówienia (B2) — wyjątek przy wywołaniu zwracany jako błąd.
+        /// Znajduje paragon przypisany do zamówienia — wyjątek przy wywołaniu zwracany jako błąd.
         /// </summary>
         public async Task<BaselinkerReceiptLookup> FindReceiptByOrderId(long orderId, CancellationToken ct = default)
         {
@@ -753,15 +753,13 @@ namespace CalmeZa.Shared.Baselinker
             // The call is recorded before it runs, so failed and retried calls also count toward
             // the limit.
             RecordCall(DateTime.Now);
-            RestResponse<T> resp = await client.ExecuteAsync<T>(request);
-            return resp;
+            return await client.ExecuteAsync<T>(request);
         }
         private async Task<RestResponse> ExecuteRequestThrotled(RestClient client, RestRequest request)
         {
             await ThrotleRequest();
             RecordCall(DateTime.Now);
-            RestResponse resp = await client.ExecuteAsync(request);
-            return resp;
+            return await client.ExecuteAsync(request);
         }
 
         private async void ReportBaselinkerCallCount()

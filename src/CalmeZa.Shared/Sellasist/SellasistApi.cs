@@ -783,15 +783,15 @@ namespace CalmeZa.Shared.Sellasist
             {
                 return 0;
             }
-            int num = base64string.Length;
-            int num2 = base64string.Substring(num - 2, 2).Count(delegate (char c)
+            int length = base64string.Length;
+            int padding = base64string.Substring(length - 2, 2).Count(delegate (char c)
             {
                 return c == '=';
             });
             // Decoded size is 3 bytes per 4 characters minus the '=' padding, then floor-divided
             // to whole MiB. Example: 1 398 104 characters with "==" gives 1 048 576 bytes, which
             // is 1 MB. Strings shorter than 2 characters throw in Substring.
-            return (3 * (num / 4) - num2) / 1024 / 1024;
+            return (3 * (length / 4) - padding) / 1024 / 1024;
         }
 
         // SETTERS 
@@ -956,7 +956,7 @@ namespace CalmeZa.Shared.Sellasist
 
         public Task AddOrderDocumentAndNumber(long orderId, string pdfInBase64, int documentFieldId, string docNumber, CancellationToken ct = default(CancellationToken))
         {
-            var p2 = new Dictionary<string, object>
+            var p = new Dictionary<string, object>
             {
                 {
                     "document_number",
@@ -968,7 +968,7 @@ namespace CalmeZa.Shared.Sellasist
             // sent.
             if (!string.IsNullOrWhiteSpace(pdfInBase64))
             {
-                p2["additional_fields"] = new List<SellasistAdditionalField>
+                p["additional_fields"] = new List<SellasistAdditionalField>
                 {
                     new SellasistAdditionalField
                     {
@@ -977,16 +977,16 @@ namespace CalmeZa.Shared.Sellasist
                     }
                 };
             }
-            string strValue2 = JsonSerializer.Serialize(p2);
+            string strValue = JsonSerializer.Serialize(p);
             RestRequest req = GetRestRequestWithToken(Method.Put);
             req.Resource = $"orders/{orderId}";
-            req.AddStringBody(strValue2, "application/json");
+            req.AddStringBody(strValue, "application/json");
             return CallApi(req, ct);
         }
 
         public Task AddOrderFileField(long orderId, int fieldId, string pdfInBase64, CancellationToken ct = default(CancellationToken))
         {
-            string strValue2 = JsonSerializer.Serialize(new
+            string strValue = JsonSerializer.Serialize(new
             {
                 additional_fields = new List<SellasistAdditionalField>
                 {
@@ -999,7 +999,7 @@ namespace CalmeZa.Shared.Sellasist
             });
             RestRequest req = GetRestRequestWithToken(Method.Put);
             req.Resource = $"orders/{orderId}";
-            req.AddStringBody(strValue2, "application/json");
+            req.AddStringBody(strValue, "application/json");
             return CallApi(req, ct);
         }
 
@@ -1203,15 +1203,15 @@ namespace CalmeZa.Shared.Sellasist
                     return default(T);
                 }
 
-                int num = tries * 2000;
-                this._logger?.LogWarning($"Błąd api sellasist {this.baseUrl}... Powtarzam zapytanie za {num / 1000} sekund");
+                int delayMs = tries * 2000;
+                this._logger?.LogWarning($"Błąd api sellasist {this.baseUrl}... Powtarzam zapytanie za {delayMs / 1000} sekund");
                 if (tries > 4)
                 {
                     break;
                 }
                 // Unlike the non-generic path, this delay is cancellable and throws
                 // OperationCanceledException when the token is cancelled.
-                await Task.Delay(num, ct);
+                await Task.Delay(delayMs, ct);
                 result = await this.ExecuteRequestThrotled<T>(client, req, ct);
                 tries++;
             }
