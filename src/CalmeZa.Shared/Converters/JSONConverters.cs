@@ -18,7 +18,7 @@ namespace CalmeZa.Shared.Converters
             writer.WriteBooleanValue(value);
         }
 
-        public override bool Read(ref Utf8JsonReader reader, Type typeTo6Convert, JsonSerializerOptions options)
+        public override bool Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
         {
             switch (reader.TokenType)
             {

@@ -98,7 +98,7 @@ WHERE Id = @Id";
                 return byLegacy.Value;
 
             var byContact = await FindClientIdsByPhoneContactAsync(phoneDigits);
-            return byContact.Count == 1 ? byContact[0] : (int?)null;
+            return byContact.Count == 1 ? byContact[0] : null;
         }
 
         public async Task<int> CountClientsByPhoneAsync(string phoneDigits)

@@ -23,7 +23,7 @@ namespace CalmeZa.Shared.Diagnostics
             {
                 _documentTiming = value;
                 // Switching on again while already on resets EnabledAt to the current time.
-                EnabledAt = value ? DateTime.Now : (DateTime?)null;
+                EnabledAt = value ? DateTime.Now : null;
             }
         }
 

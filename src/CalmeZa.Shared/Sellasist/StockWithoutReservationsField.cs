@@ -18,7 +18,7 @@ public static class StockWithoutReservationsField
         // Rules apply in order, and each one tests the quantity already adjusted by earlier rules,
         // so overlapping ranges chain: 5 with [0–10, +3] then [6–9, −1] gives 7.
         foreach (var rule in rules)
-            if (qty >= (decimal)rule.From && qty <= (decimal)rule.To) qty += (decimal)rule.Adjustment;
+            if (qty >= rule.From && qty <= rule.To) qty += rule.Adjustment;
         return qty;
     }
 

@@ -194,9 +194,7 @@ public static class ConfigLoopDetector
                 $"Status {Status(us.OMSChangeStatusAfterFSStatusId)} jest ustawiany po wystawieniu dokumentu i jednocześnie jest statusem usuwania faktury.",
                 ConfigLoopArea.Dokumenty));
         }
-        // The cast widens the after-correction status id so that it can be compared with the long
-        // trigger list.
-        if (us.ChangeStatusAfterCorrect && us.OMSChangeStatusAfterCorrectStatusId != 0 && zkTriggers.Contains((long)us.OMSChangeStatusAfterCorrectStatusId))
+        if (us.ChangeStatusAfterCorrect && us.OMSChangeStatusAfterCorrectStatusId != 0 && zkTriggers.Contains(us.OMSChangeStatusAfterCorrectStatusId))
         {
             warnings.Add(new ConfigLoopWarning("Po korekcie znowu ZK",
                 $"Po wystawieniu korekty ustawiany jest status {Status(us.OMSChangeStatusAfterCorrectStatusId)}, który wyzwala " +
@@ -345,7 +343,7 @@ public static class ConfigLoopDetector
         List<ConfigLoopWarning> w,
         List<long> zkTriggers,
         List<long> zkRemoveTriggers,
-        Func<long, string> N)
+        Func<long, string> statusLabel)
     {
         if (us.OMSStatusToZkErpPriceRules == null)
             return;
@@ -370,7 +368,7 @@ public static class ConfigLoopDetector
             if (start.StatusAfterId == start.StatusId)
             {
                 w.Add(new ConfigLoopWarning("ZK z cenami z Subiekta w kółko",
-                    $"Status {N(start.StatusId)} tworzy ZK z cenami z Subiekta i jednocześnie jest ustawiany po utworzeniu tego ZK. " +
+                    $"Status {statusLabel(start.StatusId)} tworzy ZK z cenami z Subiekta i jednocześnie jest ustawiany po utworzeniu tego ZK. " +
                     "Zamówienie wpadnie w pętlę: utwórz ZK → ustaw ten sam status → utwórz ZK → ... " +
                     "Wskaż inny status po utworzeniu ZK.",
                     ConfigLoopArea.Zk));
@@ -401,7 +399,7 @@ public static class ConfigLoopDetector
 
                     // next is appended so that the path shown returns to its first status, for
                     // example "5 → 8 → 5".
-                    string path = string.Join(" → ", cycle.Append(next).Select(N));
+                    string path = string.Join(" → ", cycle.Append(next).Select(statusLabel));
                     w.Add(new ConfigLoopWarning("ZK z cenami z Subiekta w kółko",
                         $"Reguły ZK z cenami z Subiekta przestawiają zamówienie po kolei: {path}. " +
                         "Każdy z tych statusów znowu tworzy ZK, więc zamówienie będzie krążyć bez końca. Przerwij łańcuch w jednej z reguł.",
@@ -426,7 +424,7 @@ public static class ConfigLoopDetector
                 if (zkTriggers.Contains(start.StatusAfterId))
                 {
                     w.Add(new ConfigLoopWarning("Ceny z Subiekta od razu nadpisane",
-                        $"Po utworzeniu ZK z cenami z Subiekta (status {N(start.StatusId)}) ustawiany jest status {N(start.StatusAfterId)}, " +
+                        $"Po utworzeniu ZK z cenami z Subiekta (status {statusLabel(start.StatusId)}) ustawiany jest status {statusLabel(start.StatusAfterId)}, " +
                         "który aktualizuje ZK cenami ze sklepu. Ceny z Subiekta zostaną od razu nadpisane — wskaż inny status po utworzeniu ZK.",
                         ConfigLoopArea.Zk));
                 }
@@ -434,7 +432,7 @@ public static class ConfigLoopDetector
                 if (zkRemoveTriggers.Contains(start.StatusAfterId))
                 {
                     w.Add(new ConfigLoopWarning("ZK kasowane zaraz po utworzeniu",
-                        $"Po utworzeniu ZK z cenami z Subiekta (status {N(start.StatusId)}) ustawiany jest status {N(start.StatusAfterId)}, " +
+                        $"Po utworzeniu ZK z cenami z Subiekta (status {statusLabel(start.StatusId)}) ustawiany jest status {statusLabel(start.StatusAfterId)}, " +
                         "na którym ZK jest usuwane. Dokument zniknie od razu po powstaniu.",
                         ConfigLoopArea.Zk));
                 }

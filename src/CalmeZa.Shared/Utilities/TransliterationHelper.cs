@@ -104,7 +104,6 @@ public static class TransliterationHelper
             }
         }
 
-        var result = sb.ToString();
-        return result.Length > 0 ? result : "";
+        return sb.ToString();
     }
 }
