@@ -4,22 +4,22 @@ using System.Text.Json;
 namespace CalmeZa.Shared.Sellasist.Models;
 
 /// <summary>
-/// Výsledek dávkového zápisu produktů.
+/// Result of a batch write of products.
 ///
-/// API vrací wrapper <c>{"status":"...","lines":[...]}</c>; výsledek
-/// jednotlivých řádků je v <c>lines</c>.
+/// The API returns a wrapper <c>{"status":"...","lines":[...]}</c>; the result
+/// of the individual lines is in <c>lines</c>.
 ///
-/// Každý řádek může nést varování (viz <see cref="SellasistProductsBulkWarning"/>);
-/// u `status == "error"` je vyplněno `message`.
+/// Each line may carry warnings (see <see cref="SellasistProductsBulkWarning"/>);
+/// with `status == "error"`, `message` is filled in.
 /// </summary>
 public sealed class SellasistProductsBulkResponse
 {
-    /// <summary>Celkový stav odpovědi.</summary>
+    /// <summary>Overall status of the response.</summary>
     public string? Status { get; set; }
     public List<SellasistProductsBulkLine> Lines { get; set; } = new();
 
     /// <summary>
-    /// Konstruuje odpověď z už deserializovaného JSONu.
+    /// Builds the response from already deserialized JSON.
     /// </summary>
     public static SellasistProductsBulkResponse Parse(JsonElement root)
     {
@@ -50,7 +50,7 @@ public sealed class SellasistProductsBulkResponse
 
             var line = new SellasistProductsBulkLine
             {
-                // `0` = chybějící nebo neparsovatelné `line`.
+                // `0` = missing or unparsable `line`.
                 Line = (int)(ReadLong(item, "line") ?? 0),
                 ProductId = ReadLong(item, "product_id"),
                 VariantId = ReadLong(item, "variant_id"),
@@ -69,7 +69,7 @@ public sealed class SellasistProductsBulkResponse
                         continue;
                     }
 
-                    // field_id, který není číslo v rozsahu int, zůstane null.
+                    // A field_id that is not a number in the int range stays null.
                     var fieldIdLong = ReadLong(w, "field_id");
                     // The range check guards the int cast; an absent, non-numeric or larger value
                     // gives null.
@@ -173,7 +173,7 @@ public sealed class SellasistProductsBulkLine
 public sealed class SellasistProductsBulkWarning
 {
     /// <summary>
-    /// Numerické ID pole; null, pokud `field_id` není číslo v rozsahu int.
+    /// Numeric field ID; null if `field_id` is not a number in the int range.
     /// </summary>
     public int? FieldId { get; set; }
 

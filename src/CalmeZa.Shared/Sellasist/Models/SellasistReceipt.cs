@@ -9,29 +9,29 @@ namespace CalmeZa.Shared.Sellasist.Models;
 public class SellasistReceipt
 {
     /// <summary>
-    /// ID dokladu v Sellasistu
+    /// Document ID in Sellasist
     /// </summary>
     [JsonPropertyName("id")]
     public long Id { get; set; }
     /// <summary>
-    /// Číslo dokladu v úplném tvaru
+    /// Document number in full form
     /// </summary>
     [JsonPropertyName("receipt_number")]
     public string Number { get; set; }
     [JsonPropertyName("receipt_correct_number")]
     public string CorrectNumber { get; set; }
     /// <summary>
-    /// Prodejce
+    /// Seller
     /// </summary>
     [JsonPropertyName("seller")]
     public SellasistSeller Seller { get; set; }
     /// <summary>
-    /// Kupující
+    /// Buyer
     /// </summary>
     [JsonPropertyName("buyer")]
     public SellasistBuyer Buyer { get; set; }
     /// <summary>
-    /// Příjemce
+    /// Receiver
     /// </summary>
     [JsonPropertyName("receiver")]
     public SellasistReceiver Receiver { get; set; }
@@ -53,21 +53,21 @@ public class SellasistReceipt
     [JsonPropertyName("paid")]
     public string Paid { get; set; }
     /// <summary>
-    /// Metoda platby
+    /// Payment method
     /// </summary>
     [JsonPropertyName("payment_method")]
     public string PaymentMethod { get; set; }
     [JsonPropertyName("currency")]
     public object Currency { get; set; }
     /// <summary>
-    /// Datum zaplacení dokladu
+    /// Date the document was paid
     /// </summary>
     [JsonPropertyName("payment_date")]
     public string PaymentDate { get; set; }
     [JsonPropertyName("lines")]
     public List<SellasistDocumentLine> Lines { get; set; }
     /// <summary>
-    /// ID objednávky pro doklady vystavené z objednávek
+    /// Order ID for documents issued from orders
     /// </summary>
     [JsonPropertyName("order_id")]
     public long OrderId { get; set; }
