@@ -274,19 +274,19 @@ public partial class PrinterMemory : IDisposable
 
     private sealed class UiProgress : IProgress<PrinterMemoryProgress>
     {
-        private readonly PrinterMemory mdc;
-        public UiProgress(PrinterMemory page) => mdc = page;
+        private readonly PrinterMemory _page;
+        public UiProgress(PrinterMemory page) => _page = page;
 
         public void Report(PrinterMemoryProgress value)
         {
             // Reports can still arrive from the worker thread after the page is gone; dropping
             // them avoids rendering a disposed component.
-            if (mdc._life.IsCancellationRequested) return;
-            _ = mdc.InvokeAsync(() =>
+            if (_page._life.IsCancellationRequested) return;
+            _ = _page.InvokeAsync(() =>
             {
-                mdc.progressCount = value.DocumentsRead;
-                mdc.progressMessage = value.Message;
-                mdc.StateHasChanged();
+                _page.progressCount = value.DocumentsRead;
+                _page.progressMessage = value.Message;
+                _page.StateHasChanged();
             });
         }
     }

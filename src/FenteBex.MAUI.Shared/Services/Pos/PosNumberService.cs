@@ -9,9 +9,9 @@ public sealed class PosNumberService
 {
     public const string Prefix = "K";
 
-    private readonly IDbContextFactory<ApplicationDbContext> cmx;
+    private readonly IDbContextFactory<ApplicationDbContext> _dbFactory;
 
-    public PosNumberService(IDbContextFactory<ApplicationDbContext> dbFactory) => cmx = dbFactory;
+    public PosNumberService(IDbContextFactory<ApplicationDbContext> dbFactory) => _dbFactory = dbFactory;
 
     /// <summary>
     /// Zero-padded to six digits with invariant culture, e.g. 42 gives K000042; numbers above
@@ -28,7 +28,7 @@ public sealed class PosNumberService
             try
             {
                 // A fresh context per attempt keeps no tracked entities from a failed try.
-                await using var db = await cmx.CreateDbContextAsync(ct).ConfigureAwait(false);
+                await using var db = await _dbFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
                 await using var tx = await db.Database.BeginTransactionAsync(ct).ConfigureAwait(false);
                 int n;
                 // The increment runs in the database, so two tills cannot read the same value; n

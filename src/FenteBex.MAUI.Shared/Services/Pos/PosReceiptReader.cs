@@ -14,13 +14,13 @@ public sealed class PosReceiptReader
     /// Each call creates and disposes its own context, so the reader holds no context between calls
     /// and stays usable as a long-lived service.
     /// </summary>
-    private readonly IDbContextFactory<ApplicationDbContext> con;
-    public PosReceiptReader(IDbContextFactory<ApplicationDbContext> dbFactory) { con = dbFactory; }
+    private readonly IDbContextFactory<ApplicationDbContext> _dbFactory;
+    public PosReceiptReader(IDbContextFactory<ApplicationDbContext> dbFactory) { _dbFactory = dbFactory; }
 
     /// <summary>Pozycja listy "Ostatnie paragony" — bez rozbijania na pozycje.</summary>
     public async Task<List<PosRecentReceipt>> RecentAsync(int take, CancellationToken ct)
     {
-        await using var db = await con.CreateDbContextAsync(ct).ConfigureAwait(false);
+        await using var db = await _dbFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
         // Only line price and quantity are projected; the total is computed in memory so it uses
         // the same rounding as the cart.
         var rows = await db.Receipts.AsNoTracking()
@@ -56,7 +56,7 @@ public sealed class PosReceiptReader
     {
         // AsNoTracking plus a projection means nothing is loaded into the change tracker; null is
         // returned when no receipt has this id.
-        await using var db = await con.CreateDbContextAsync(ct).ConfigureAwait(false);
+        await using var db = await _dbFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
         return await db.Receipts.AsNoTracking()
             .Where(r => r.ReceiptId == receiptId)
             .Select(r => new PosReceiptStatus(
