@@ -51,10 +51,10 @@ public class ReceiptWebSocketListener : IDisposable, IEReceiptLinkDeferredMail, 
     private readonly TimeProvider _time;
 
     /// <summary>
-    /// Also caps the exponent in RetryDelay, so this number affects the backup backoff as well as
-    /// the main retry message.
+    /// Minutes between main-channel retries, also shown in the retry log message. It also caps the
+    /// exponent in RetryDelay, so this number affects the backup backoff as well.
     /// </summary>
-    private const int wsTimeout = 10;
+    private const int MainRetryMinutes = 10;
     /// <summary>
     /// True while a backup ListenLoop is running. It is set in StartBackupLocked and cleared only
     /// by ContinueBackupLoop, both under _lock.
@@ -184,7 +184,7 @@ public class ReceiptWebSocketListener : IDisposable, IEReceiptLinkDeferredMail, 
                 // of the last disconnect. null when the channel has never connected or failed.
                 bool? receiving = ch.IsConnected ? true :
                     ch.LastFailureUtc > (ch.LastConnectedUtc ?? DateTimeOffset.MinValue) ? false :
-                    ch.LastDisconnectedUtc is { } lostAt ? _time.GetUtcNow() - lostAt <= TimeSpan.FromMinutes(10) + ReceivingGrace : (bool?)null;
+                    ch.LastDisconnectedUtc is { } lostAt ? _time.GetUtcNow() - lostAt <= TimeSpan.FromMinutes(MainRetryMinutes) + ReceivingGrace : null;
                 // The failure text is returned only when receiving is false, so a stale message is
                 // not shown next to a healthy link.
                 return new EparagonServerLink(receiving, ch.LastConnectedUtc, receiving == false ? ch.LastFailure : null);
@@ -544,7 +544,7 @@ public class ReceiptWebSocketListener : IDisposable, IEReceiptLinkDeferredMail, 
                             LogBackupConnectionProblem(ch, ex);
                         else
                             _log.LogWarning(ex, "Połączenie WebSocket z serwerem eParagonów zerwane — ponowię próbę za {Min} min",
-                                wsTimeout);
+                                MainRetryMinutes);
                     }
                     try
                     {
@@ -615,14 +615,14 @@ public class ReceiptWebSocketListener : IDisposable, IEReceiptLinkDeferredMail, 
     /// </summary>
     internal static TimeSpan RetryDelay(bool isBackup, bool connectedThisRound, int failures)
     {
-        TimeSpan mainRetry = TimeSpan.FromMinutes(10);
+        TimeSpan mainRetry = TimeSpan.FromMinutes(MainRetryMinutes);
         if (!isBackup)
             return mainRetry;
         if (connectedThisRound || failures <= 0)
             return BackupReconnect;
         // Backup backoff is 30 s doubled per failure: 1 → 30 s, 2 → 60 s, 3 → 2 min, 4 → 4 min, 5
         // → 8 min, 6 and later → capped at 10 min.
-        var backoff = BackupFirstRetry * Math.Pow(2, Math.Min(failures - 1, wsTimeout));
+        var backoff = BackupFirstRetry * Math.Pow(2, Math.Min(failures - 1, MainRetryMinutes));
         return backoff < mainRetry ? backoff : mainRetry;
     }
 
