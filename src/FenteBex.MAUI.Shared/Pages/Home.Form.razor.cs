@@ -19,7 +19,7 @@ namespace FenteBex.MAUI.Shared.Pages
             set => settings.PrinterConnectionDetails.ChangeProtocol(value);
         }
 
-        OverlayComponent Oc { get; set; }
+        OverlayComponent Overlay { get; set; }
 
         private bool IsPaperOnly => licenseMode.IsPaperOnly;
 
