@@ -391,7 +391,7 @@ namespace FenteBex.MAUI.Shared.Services.Pdf
             /* Płatności */
             if (paragon.Platnosc != null)
             {
-                XFont ertyBody = M(10);
+                XFont paymentFont = M(10);
                 foreach (var platnosc in paragon.Platnosc)
                 {
                     decimal amount = (decimal)platnosc.Wart / 1000m;
@@ -399,7 +399,7 @@ namespace FenteBex.MAUI.Shared.Services.Pdf
                     if (!string.IsNullOrWhiteSpace(platnosc.Nazwa))
                         formaText = platnosc.Nazwa;
                     string reszta = platnosc.Reszta ? "Reszta" : "Płatność";
-                    c.Row(3, L($"{reszta}: {formaText}", ertyBody), R($"{amount:F2}", ertyBody));
+                    c.Row(3, L($"{reszta}: {formaText}", paymentFont), R($"{amount:F2}", paymentFont));
                     if (platnosc.WartWaluty is int foreign && !string.IsNullOrWhiteSpace(platnosc.Waluta))
                     {
                         decimal foreignAmount = (decimal)foreign / 1000m;
@@ -885,8 +885,8 @@ namespace FenteBex.MAUI.Shared.Services.Pdf
         /// </summary>
         public static byte[] TechnicalText(string content, bool whiteLabel)
         {
-            // 595.28 minus 2×36 is 523.28 pt of text width.
-            const double width = 595.28 - 2 * 36; // strona A4 bez marginesów 36 pt
+            // A4W (595.28 pt) minus 2×36 is 523.28 pt of text width.
+            const double width = A4W - 2 * 36; // strona A4 bez marginesów 36 pt
 
             PdfFlow header = new PdfFlow(width, 0);
             header.Text("Plik techniczny e-paragonu", SB(16), FlowAlign.Left, 0, null, false, 0, false, null);
@@ -926,7 +926,7 @@ namespace FenteBex.MAUI.Shared.Services.Pdf
 
         private static byte[] Report(string title, string companyLabel, PdfFlow body)
         {
-            double width = 595.28 - 2 * 36;
+            double width = A4W - 2 * 36;
             return PdfFlow.RenderPaged(ReportHeader(width, title, companyLabel), 10, body,
                 (page, pages) =>
                 {
@@ -941,7 +941,7 @@ namespace FenteBex.MAUI.Shared.Services.Pdf
         /// Same width as in Report and TechnicalText. Tables built with it must match the page
         /// layout used by Report.
         /// </summary>
-        private static double ReportWidth => 595.28 - 2 * 36;
+        private static double ReportWidth => A4W - 2 * 36;
 
         /// <summary>Wiersz etykieta–wartość w tabelce raportu.</summary>
         private static void LabelRow(PdfFlow t, string label, string value)
