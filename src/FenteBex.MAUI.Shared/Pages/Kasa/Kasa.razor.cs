@@ -845,7 +845,7 @@ public class Kasa : ComponentBase, IAsyncDisposable
         catch (Exception ex) when (ex is JSException or JSDisconnectedException or TaskCanceledException) { }
     }
 
-    void ChangeQtyAsync((PosCartLine Line, int Delta) change)
+    void ChangeQty((PosCartLine Line, int Delta) change)
     {
         if (!Pos.CanEdit) return;
         var (line, delta) = change;
@@ -1738,7 +1738,7 @@ public class Kasa : ComponentBase, IAsyncDisposable
         }
 
         builder.OpenComponent<KasaRail>(38);
-        builder.AddComponentParameter(39, "Items", (IReadOnlyList<KasaRailItem>)_railItems);
+        builder.AddComponentParameter(39, "Items", _railItems);
         builder.AddComponentParameter(40, "Selected", _railKey);
         builder.AddComponentParameter(41, "SearchActive", Searching);
         builder.AddComponentParameter(42, "OnSelect", EventCallback.Factory.Create<string>(this, SelectRailAsync));
@@ -1898,10 +1898,10 @@ public class Kasa : ComponentBase, IAsyncDisposable
         builder.CloseComponent();
         builder.OpenComponent<KasaTiles>(140);
         builder.AddComponentParameter(141, "PageSize", TilePageSize);
-        builder.AddComponentParameter(142, "Tiles", (IReadOnlyList<PosTile>)_tiles);
-        builder.AddComponentParameter(143, "Images", (IReadOnlyDictionary<int, string>)_images);
-        builder.AddComponentParameter(144, "Categories", (IReadOnlyDictionary<int, PosCategory>)_catById);
-        builder.AddComponentParameter(145, "Counts", (IReadOnlyDictionary<int, decimal>)Counts);
+        builder.AddComponentParameter(142, "Tiles", _tiles);
+        builder.AddComponentParameter(143, "Images", _images);
+        builder.AddComponentParameter(144, "Categories", _catById);
+        builder.AddComponentParameter(145, "Counts", Counts);
         builder.AddComponentParameter(146, "FlashProductId", _flashProduct);
         builder.AddComponentParameter(147, "Disabled", !CanAdd);
         builder.AddComponentParameter(148, "Loading", _loadingTiles);
@@ -1970,7 +1970,7 @@ public class Kasa : ComponentBase, IAsyncDisposable
         builder.AddComponentParameter(191, "Selected", _selectedLine);
         builder.AddComponentParameter(192, "Flash", _flashLine);
         builder.AddComponentParameter(193, "OnSelect", EventCallback.Factory.Create<Guid?>(this, key => _selectedLine = key));
-        builder.AddComponentParameter(194, "OnQty", EventCallback.Factory.Create<(PosCartLine, int)>(this, ChangeQtyAsync));
+        builder.AddComponentParameter(194, "OnQty", EventCallback.Factory.Create<(PosCartLine, int)>(this, ChangeQty));
         builder.AddComponentParameter(195, "OnRemove", EventCallback.Factory.Create<PosCartLine>(this, RemoveLineAsync));
         builder.AddComponentParameter(196, "OnLineDiscount", EventCallback.Factory.Create<PosCartLine>(this, OpenLineDiscountAsync));
         builder.AddComponentParameter(197, "OnNote", EventCallback.Factory.Create<(PosCartLine, string)>(this, SetNote));
@@ -1993,7 +1993,7 @@ public class Kasa : ComponentBase, IAsyncDisposable
                 if (_modProduct is null) break;
                 builder.OpenComponent<KasaModifierDialog>(205);
                 builder.AddComponentParameter(206, "Product", _modProduct);
-                builder.AddComponentParameter(207, "Groups", (IReadOnlyList<PosModifierGroup>)_modGroups);
+                builder.AddComponentParameter(207, "Groups", _modGroups);
                 builder.AddComponentParameter(208, "ImageSrc", ImageOf(_modProduct));
                 builder.AddComponentParameter(209, "Color", KasaVisuals.TileColor(_modProduct, _catById));
                 builder.AddComponentParameter(210, "MaxNameLength", MaxNameLength);
@@ -2034,7 +2034,7 @@ public class Kasa : ComponentBase, IAsyncDisposable
                 builder.AddComponentParameter(232, "Cart", Pos.Cart);
                 // A null line key means a discount on the whole cart.
                 builder.AddComponentParameter(233, "LineKey", _discountLine);
-                builder.AddComponentParameter(234, "Presets", (IReadOnlyList<PosDiscountPreset>)_presets);
+                builder.AddComponentParameter(234, "Presets", _presets);
                 builder.AddComponentParameter(235, "Settings", _pos);
                 builder.AddComponentParameter(236, "Cashier", Pos.Cashier);
                 builder.AddComponentParameter(237, "HasManager", _hasManager);
@@ -2224,7 +2224,7 @@ public class Kasa : ComponentBase, IAsyncDisposable
     {
         if (!ShowLogin) return;
         builder.OpenComponent<KasaLogin>(352);
-        builder.AddComponentParameter(353, "People", (IReadOnlyList<PosUser>)_users);
+        builder.AddComponentParameter(353, "People", _users);
         builder.AddComponentParameter(354, "PinOnly", _pos.PinOnlyLogin);
         builder.AddComponentParameter(355, "LockedFor", _locked ? Pos.Cashier?.Name : null);
         builder.AddComponentParameter(356, "PreselectUserId", _locked ? Pos.Cashier?.Id : null);
@@ -2276,8 +2276,8 @@ public class Kasa : ComponentBase, IAsyncDisposable
 
     // ------------------------------------------------------------ dane stanu
 
-    const decimal MaxQty = 999m;
-    const int MaxLines = 99;
+    const decimal MaxQty = PosCartCalculator.MaxPackagingQuantity;
+    const int MaxLines = PosCartCalculator.MaxLines;
 
     readonly CancellationTokenSource _cts = new();
     IJSObjectReference _js;

@@ -355,7 +355,7 @@ public class KasaPriceDialog : ComponentBase
     [Parameter] public EventCallback OnCancel { get; set; }
 
     /// <summary>Limit nazwy pozycji niestandardowej.</summary>
-    [Parameter] public int MaxNameLength { get; set; } = 40;
+    [Parameter] public int MaxNameLength { get; set; } = PosNames.MaxNameLength;
 
     /// <summary>
     /// Starts as an empty string, never null, so Clean and Trim in NamePreview can always run.

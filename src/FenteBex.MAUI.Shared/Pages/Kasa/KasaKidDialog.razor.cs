@@ -24,7 +24,7 @@ public class KasaKidDialog : ComponentBase
     /// <summary>
     /// Error shows only once all 15 digits are entered, so a partly typed number is never flagged.
     /// </summary>
-    private string? Error => _kid is { Length: 15 } && !EReceiptKid.IsValid(_kid) ? InvalidText : null;
+    private string? Error => _kid is { Length: EReceiptKid.Length } && !EReceiptKid.IsValid(_kid) ? InvalidText : null;
     /// <summary>
     /// Save needs a valid number; an empty or partly typed one keeps the button disabled.
     /// </summary>
@@ -74,7 +74,7 @@ public class KasaKidDialog : ComponentBase
         // Card codes may start with zero, so the pad must keep leading zeros; MaxLength stops
         // input at 15 digits.
         builder.AddComponentParameter(18, "KeepLeadingZero", true);
-        builder.AddComponentParameter(19, "MaxLength", 15);
+        builder.AddComponentParameter(19, "MaxLength", EReceiptKid.Length);
         // Enter on the pad goes through the same validity check as the Save button.
         builder.AddComponentParameter(20, "OnEnter", EventCallback.Factory.Create(this, SaveAsync));
         builder.AddComponentParameter(21, "OnCancel", EventCallback.Factory.Create(this, OnCancel));

@@ -10,7 +10,7 @@ using Microsoft.AspNetCore.Components; namespace FenteBex.MAUI.Shared.Pages.Kasa
  [Parameter,EditorRequired] public IReadOnlyList<PosModifierGroup> Groups { get; set;} = Array.Empty<PosModifierGroup>();
  [Parameter] public string? ImageSrc { get; set;}
  [Parameter] public string Color { get; set;} = ""; [Parameter] public decimal? PriceOverride { get; set;}
- [Parameter] public int MaxNameLength { get; set;}=40;
+ [Parameter] public int MaxNameLength { get; set;}=PosNames.MaxNameLength;
  [Parameter] public EventCallback<PosCartLine> OnAdd { get; set;}
  [Parameter] public EventCallback OnCancel { get; set;}
  /// <summary>

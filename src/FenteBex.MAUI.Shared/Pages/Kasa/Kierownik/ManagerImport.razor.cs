@@ -41,7 +41,7 @@ namespace FenteBex.MAUI.Shared.Pages.Kasa.Kierownik
         /// whenever the filter or the file changes.
         /// </summary>
         int _shown = 100;
-        int _maxName = 40;
+        int _maxName = PosNames.MaxNameLength;
 
         /// <summary>
         /// Preview filters. All is the default, and selecting the active filter again returns to
@@ -728,7 +728,7 @@ namespace FenteBex.MAUI.Shared.Pages.Kasa.Kierownik
                 // The browser stream rejects files over 200 MB (200 * 1024 * 1024 bytes). Going
                 // over that limit surfaces as the IOException caught below, so the toast text must
                 // state the same limit. The token ties the read to the page's lifetime.
-                await using var stream = e.File.OpenReadStream(maxAllowedSize: 200 * 1024 * 1024, _cts.Token);
+                await using var stream = e.File.OpenReadStream(maxAllowedSize: PosImportService.MaxZipBytes, _cts.Token);
                 // The old preview is released only after the new stream has opened. Its resources
                 // must be freed before the field is overwritten, or they are never disposed.
                 _preview?.Dispose();

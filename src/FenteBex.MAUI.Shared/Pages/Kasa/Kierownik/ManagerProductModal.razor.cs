@@ -29,7 +29,7 @@ public class ManagerProductModal : ComponentBase, IDisposable
 
     /// <summary>Oryginał do porównania wersji.</summary>
     [Parameter] public PosProduct? Original { get; set; }
-    [Parameter] public int MaxNameLength { get; set; } = 40;
+    [Parameter] public int MaxNameLength { get; set; } = PosNames.MaxNameLength;
     [Parameter] public IReadOnlyList<PosCategory> Categories { get; set; } = [];
     [Parameter] public IReadOnlyList<PosModifierGroup> Groups { get; set; } = [];
 

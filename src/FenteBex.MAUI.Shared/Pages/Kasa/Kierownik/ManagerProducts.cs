@@ -38,7 +38,7 @@ public class ManagerProducts : ComponentBase, IDisposable
     // Szacunkowa granica paragonu; nigdy nie ma wpływu na to, co zapisujemy.
     // Ta sama logika co w sprzedaży, dlatego nazwy nie ucinają się „po cichu”
     // zależnie od tego, z którego ekranu wchodzi się do edycji.
-    private int _maxName = 40;
+    private int _maxName = PosNames.MaxNameLength;
 
     private PosProductInput? _editing;
     private PosProduct? _original;
@@ -563,10 +563,10 @@ public class ManagerProducts : ComponentBase, IDisposable
             builder.AddComponentParameter(251, "Input", _editing);
             builder.AddComponentParameter(252, "Original", _original);
             builder.AddComponentParameter(253, "MaxNameLength", _maxName);
-            builder.AddComponentParameter(254, "Categories", (IReadOnlyList<PosCategory>)_categories);
-            builder.AddComponentParameter(255, "Groups", (IReadOnlyList<PosModifierGroup>)_groups);
+            builder.AddComponentParameter(254, "Categories", _categories);
+            builder.AddComponentParameter(255, "Groups", _groups);
             // Only active packaging products are offered to the editor as deposits.
-            builder.AddComponentParameter(256, "Packaging", (IReadOnlyList<PosProduct>)_items.Where(x => x.IsPackaging && !x.IsArchived).ToList());
+            builder.AddComponentParameter(256, "Packaging", _items.Where(x => x.IsPackaging && !x.IsArchived).ToList());
             builder.AddComponentParameter(257, "OnSaved", EventCallback.Factory.Create<PosProduct>(this, SavedAsync));
             builder.AddComponentParameter(258, "OnClose", EventCallback.Factory.Create(this, () => { _editing = null; }));
             builder.AddComponentParameter(259, "OnArchive", EventCallback.Factory.Create<PosProduct>(this, ArchiveFromModalAsync));
