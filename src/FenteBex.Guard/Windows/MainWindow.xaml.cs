@@ -324,7 +324,7 @@ namespace FenteBex.Guard.Windows
                     if (!_autoPromptedInstall && IsVisible)
                     {
                         _autoPromptedInstall = true;
-                        Dispatcher.BeginInvoke((Action)(() => RelaunchSelf("--install")));
+                        Dispatcher.BeginInvoke(() => RelaunchSelf("--install"));
                     }
                     break;
 

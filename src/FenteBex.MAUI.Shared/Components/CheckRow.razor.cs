@@ -36,7 +36,7 @@ public class CheckRow : ComponentBase
         builder.OpenElement(0, "div");
         builder.AddAttribute(1, "class", "check-row check-" + SeverityClass);
         builder.AddAttribute(2, "data-check-id", Item.Id);
-        builder.AddAttribute(3, "data-severity", (object)Item.Severity);
+        builder.AddAttribute(3, "data-severity", Item.Severity);
 
         builder.OpenElement(4, "span");
         builder.AddAttribute(5, "class", "check-icon");

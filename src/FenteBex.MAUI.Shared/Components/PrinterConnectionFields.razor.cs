@@ -91,9 +91,9 @@ public class PrinterConnectionFields : ComponentBase
             if (!IsAndroid || c == ConnectionType.Ip || c == Details.ConnectionType)
             {
                 var t = c;
-                // Type value 0 gets the network id and label. Every other value shares the COM id
-                // and label.
-                var rid = (int)t == 0 ? "printer-connection-net" : "printer-connection-com";
+                // Ip gets the network id and label. Every other type shares the COM id and
+                // label.
+                var rid = t == ConnectionType.Ip ? "printer-connection-net" : "printer-connection-com";
                 builder.OpenElement(11, "input");
                 builder.AddAttribute(12, "type", "radio");
                 builder.AddAttribute(13, "name", "printer-connection-type");
@@ -104,7 +104,7 @@ public class PrinterConnectionFields : ComponentBase
                 builder.CloseElement();
                 builder.OpenElement(17, "label");
                 builder.AddAttribute(18, "for", rid);
-                builder.AddContent(19, (int)t == 0 ? "Sieć" : "Port COM lub USB");
+                builder.AddContent(19, t == ConnectionType.Ip ? "Sieć" : "Port COM lub USB");
                 builder.CloseElement();
             }
         }

@@ -3,8 +3,8 @@ using Microsoft.EntityFrameworkCore;
 namespace FenteBex.MAUI.Shared.Data;
 
 /// <summary>
-/// Wrapper koji omogućava factory generic tipu (npr. SqlServerApplicationDbContext)
-/// da se koristi u komponentama koje zahtevaju IDbContextFactory&lt;ApplicationDbContext&gt;.
+/// Wrapper that lets a factory of a generic type (e.g. SqlServerApplicationDbContext)
+/// be used in components that require IDbContextFactory&lt;ApplicationDbContext&gt;.
 /// </summary>
 internal partial class ApplicationDbContextFactoryWrapper<T> : IDbContextFactory<ApplicationDbContext> where T : ApplicationDbContext
 {
@@ -17,8 +17,8 @@ internal partial class ApplicationDbContextFactoryWrapper<T> : IDbContextFactory
 
     public ApplicationDbContext CreateDbContext()
     {
-        // The cast always succeeds because T derives from ApplicationDbContext; each call returns
-        // a new context from the inner factory, which the caller must dispose.
-        return (ApplicationDbContext)_innerFactory.CreateDbContext();
+        // T derives from ApplicationDbContext, so the inner context is returned as is; each call
+        // returns a new context from the inner factory, which the caller must dispose.
+        return _innerFactory.CreateDbContext();
     }
 }

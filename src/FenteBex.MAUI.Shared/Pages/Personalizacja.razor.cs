@@ -751,7 +751,7 @@ public class Personalizacja : ComponentBase
                 builder.CloseElement();
                 builder.OpenComponent<OmsFieldSelect>(169);
                 // This is null until fields are fetched or prepared.
-                builder.AddComponentParameter(170, "Fields", (IReadOnlyDictionary<int, string>)_omsFields);
+                builder.AddComponentParameter(170, "Fields", _omsFields);
                 // The select is usable only when both the link and writing to an order field are
                 // on.
                 builder.AddComponentParameter(171, "Disabled", !_linkEnabled || !_linkOmsWrite);
