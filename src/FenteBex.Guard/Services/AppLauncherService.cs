@@ -7,7 +7,7 @@ using FenteBex.Guard.Models;
 namespace FenteBex.Guard.Services;
 
 /// <summary>
-/// Serwis-supervisor procesu apki (Etap 5, HKCU Run → LocalSystem-igual-apka).
+/// Serwis-supervisor procesu apki (HKCU Run → ta sama apka pod LocalSystem).
 ///
 /// Wspólny dla DWÓCH trybów pracy tej samej binarki:
 /// - tryb LocalSystemService: usługa Windows Service.Start()/Stop() wywołuje ten serwis —
@@ -88,7 +88,7 @@ public sealed class AppLauncherService : IDisposable
     /// <summary>
     /// Czy child apki jeszcze żyje. Wykryje też adoptowane (z pliku PID) procesy.
     /// Reeksportowane do Program.TryStartTrayAppOnce — ten sprawdza IsAlive PRZED Process.Start
-    /// żeby uniknąć duplikatu gdy serwis (Etap 5) już uruchomił apkę.
+    /// żeby uniknąć duplikatu gdy serwis już uruchomił apkę.
     /// </summary>
     public bool IsAlive()
     {

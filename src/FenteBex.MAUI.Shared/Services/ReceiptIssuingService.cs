@@ -296,7 +296,7 @@ public sealed class ReceiptIssuingService
             toPrint.Products.Count, receipt.CashierUserId, receipt.CashierName);
 
         // raz, przy wystawianiu — wybór trafia w paragon, a druk odbiera go z paragonu
-        // (PR27: przez port i przez ustawienia kasy idą inni drukarze i każdy decydował po swojemu)
+        // (przez port i przez ustawienia kasy idą inni drukarze i każdy decydował po swojemu)
         toPrint.EparagonServerOverride = EparagonBackupRouting.ResolveForReceipt(
             settings.EparagonUseBackupServer, _eparagonServers, details, toPrint, settings.LicenseKey);
 
@@ -309,7 +309,7 @@ public sealed class ReceiptIssuingService
         using var watchQueue = new CancellationTokenSource();
 
         // the "drukuję..." overlay sits on screen while the call below blocks on the printer queue,
-        // otherwise the cashier cannot tell idle from waiting (PR27c). No progress, no extra thread, no cost.
+        // otherwise the cashier cannot tell idle from waiting. No progress, no extra thread, no cost.
         var watch = options.Progress is null
             ? Task.CompletedTask : WatchPrinterQueueAsync(details, receiptId, options.Progress, watchQueue.Token);
 

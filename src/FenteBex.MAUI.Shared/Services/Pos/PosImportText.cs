@@ -5,7 +5,7 @@ using FenteBex.Printers;
 namespace FenteBex.MAUI.Shared.Services.Pos;
 
 /// <summary>
-/// Etap 28: narzędzia do importu i eksportu towarów — parsowanie wartości z
+/// Narzędzia do importu i eksportu towarów — parsowanie wartości z
 /// pliku, klucze nagłówków kolumn, formatowanie komórek, rozpoznawanie
 /// kodowania i separatora CSV.
 /// </summary>
@@ -92,7 +92,7 @@ public static class PosImportText
     }
 
     /// <summary>
-    /// Etap 32: kod stawki w pliku — litery PTU (A/B/C/D), "zw"/"zwolniona"/"E",
+    /// Kod stawki w pliku — litery PTU (A/B/C/D), "zw"/"zwolniona"/"E",
     /// procenty ("23", "23%", "23.0") lub ułamek ("0,23"). Zwraca
     /// wartość w % (np. 8 → 8%, 23 → 23%); -1
     /// oznacza zwolnienie; null = nierozpoznane.
@@ -142,7 +142,7 @@ public static class PosImportText
     }
 
     /// <summary>
-    /// Etap 30: kody EAN rozdzielone średnikiem, przecinkiem, pionową kreską albo
+    /// Kody EAN rozdzielone średnikiem, przecinkiem, pionową kreską albo
     /// białymi znakami (jedno pole "ean" z listą kodów).
     /// Puste wpisy i powtórzenia odsiane.
     /// </summary>
@@ -159,7 +159,7 @@ public static class PosImportText
     }
 
     /// <summary>
-    /// Etap 30: sprawdzenie cyfry kontrolnej EAN-8/12/13/14.
+    /// Sprawdzenie cyfry kontrolnej EAN-8/12/13/14.
     /// true = poprawny, false = błędny, null = nie jest EAN-owym (długość/cyfry).
     /// </summary>
     public static bool? EanChecksumOk(string code)
@@ -183,7 +183,7 @@ public static class PosImportText
     }
 
     /// <summary>
-    /// Etap 28: tekst wartości z komórki XLSX (obiekt
+    /// Tekst wartości z komórki XLSX (obiekt
     /// — string/double/DateTime/bool/null). Liczby ułamkowe idą przez FormatNumber
     /// ("1,2300" → "1,23"); liczby całkowite zostają w invariant formacie.
     /// </summary>

@@ -4,17 +4,17 @@ using FenteBex.MAUI.Shared.Data;
 
 namespace FenteBex.MAUI.Shared.Services.Pos;
 
-/// <summary>Podešavanja hashiranja PIN-a.</summary>
+/// <summary>PIN hashing settings.</summary>
 public sealed class PosPinOptions
 {
-    /// <summary>Algoritam kojim se hashira PIN.</summary>
+    /// <summary>Algorithm used to hash the PIN.</summary>
     public const string Algorithm = "PBKDF2-SHA256";
 
-    /// <summary>Broj PBKDF2 iteracija.</summary>
+    /// <summary>Number of PBKDF2 iterations.</summary>
     public int Iterations { get; set; } = 210_000;
 }
 
-/// <summary>PBKDF2-SHA256: 16 B so, 32 B hash, oba kao base64.</summary>
+/// <summary>PBKDF2-SHA256: 16 B salt, 32 B hash, both as base64.</summary>
 public static class PosPinHasher
 {
     public const int SaltBytes = 16;
@@ -45,19 +45,19 @@ public static class PosPinHasher
             // bytes match.
             return CryptographicOperations.FixedTimeEquals(derived, expected);
         }
-        // Pokvareni base64 u datoteci ne smije da sruši login — kao "pogrešan PIN".
+        // Corrupt base64 in the file must not crash the login — it counts as a "wrong PIN".
         catch (FormatException) { return false; }
     }
 }
 
-/// <summary>Unos korisnika u administraciji (#146).</summary>
+/// <summary>User entry in the administration screen.</summary>
 public sealed class PosUserInput
 {
     public int? Id { get; set; }
     public string Name { get; set; } = "";
     public PosRole Role { get; set; }
     public bool IsActive { get; set; } = true;
-    /// <summary>PIN unet u UI-ju.</summary>
+    /// <summary>PIN entered in the UI.</summary>
     public string Pin { get; set; }
 }
 

@@ -5,9 +5,9 @@ using Microsoft.Extensions.DependencyInjection;
 namespace FenteBex.MAUI.Shared.Services.Pos;
 
 /// <summary>
-/// Slika pločice kao dohvatljiv src (#257): <c>data:</c> URI ili URL servisnog GET
-/// endpointa u Web modu — prema <c>ApplicationMode</c>. Data URI se kešira
-/// po putanji slike.
+/// Tile image as a fetchable src: a <c>data:</c> URI, or the URL of the service GET
+/// endpoint in Web mode — depending on <c>ApplicationMode</c>. The data URI is cached
+/// by image path.
 /// </summary>
 public sealed class PosTileImages
 {
@@ -19,8 +19,8 @@ public sealed class PosTileImages
         _service = services.GetService<IFormFactor>()?.GetApplicationMode() == "Web";
     }
 
-    /// <summary><c>null</c> = nema slike (pločica ostaje bez slike) ili
-    /// fajl nedostaje.</summary>
+    /// <summary><c>null</c> = no image (the tile stays without one) or
+    /// the file is missing.</summary>
     public async ValueTask<string> SrcAsync(PosProduct product, CancellationToken ct)
     {
         if (string.IsNullOrEmpty(product.ImagePath))
@@ -39,13 +39,13 @@ public sealed class PosTileImages
         // per-entry eviction; after a clear, the next requests load their data URIs from the store
         // again.
         if (Cache.Count >= MaxCached)
-            Cache.Clear(); // keš ne smije da raste bez granica
+            Cache.Clear(); // the cache must not grow without bound
         Cache[product.ImagePath] = uri;
         return uri;
     }
 
-    /// <summary>Batch rezolucija (#208): za stranicu proizvoda (PosProductId → src),
-    /// proizvodi bez slike su izostavljeni. Isti proizvod se rješava jednom.</summary>
+    /// <summary>Batch resolution for a page of products (PosProductId → src);
+    /// products without an image are left out. The same product is resolved once.</summary>
     public async Task<Dictionary<int, string>> ForAsync(IEnumerable<PosProduct> products,
         CancellationToken ct)
     {
