@@ -617,15 +617,8 @@ namespace CalmeZa.Shared.Baselinker
         public async Task<BaselinkerAddOrderResponse> CreateOrder(BaselinkerAddOrderRequest order, CancellationToken ct = default)
         {
             var req = CreateRequest("addOrder", order);
-            var resp = await ExecuteRequestThrotled<BaselinkerAddOrderResponse>(GetClient(), req);
-            if (ShouldLogPayload("addOrder"))
-                _logger?.LogInformation(resp?.Content ?? "");
-            if (resp == null || !resp.IsSuccessful || resp.Data?.Status != "SUCCESS")
-            {
-                _logger?.LogError("Api baselinkera jest niedostępne. Spróbuj później...\r\n" + resp?.Content);
-                throw new Exception($"Błąd w trakcie zapytania do: addOrder| {resp?.Data?.ErrorCode ?? ""}: {resp?.Data?.ErrorMessage ?? ""}");
-            }
-            return resp.Data;
+            // Not retried: a request that timed out may already have created the order.
+            return await ExecuteWithRetry<BaselinkerAddOrderResponse>(req, ct, retries: 0);
         }
         protected virtual async Task ThrotleRequest()
         {
@@ -685,7 +678,7 @@ namespace CalmeZa.Shared.Baselinker
 
             return req;
         }
-        private async Task<T> ExecuteWithRetry<T>(RestRequest req, CancellationToken ct)
+        private async Task<T> ExecuteWithRetry<T>(RestRequest req, CancellationToken ct, int retries = 3)
             where T : BaselinkerResponseStatusBase, new()
         {
             var client = GetClient();
@@ -696,7 +689,6 @@ namespace CalmeZa.Shared.Baselinker
                 _logger?.LogInformation(resp?.Content ?? "");
 
             int i = 1;
-            int attempt = 3;
             var lastBlError = "---";
             // The loop retries only while the HTTP call failed or the body status is not SUCCESS.
             // Two consecutive identical error codes count as a permanent error and throw at once,
@@ -711,11 +703,11 @@ namespace CalmeZa.Shared.Baselinker
                 // callers must treat a null result as cancellation or failure.
                 if (ct.IsCancellationRequested) return default(T);
                 // The delay grows linearly with the attempt number. Retries wait 2 s, 4 s and 6 s,
-                // and at i = 4 the loop breaks before sleeping, so there are at most four calls in
-                // total.
+                // and once the retries are used up the loop breaks before announcing another, so
+                // there are at most retries + 1 calls in total.
+                if (i > retries) break;
                 int milisecs = i * 2000;
                 _logger?.LogWarning($"Błąd w trakcie zapytania do: {req.Parameters.FirstOrDefault(x => x.Name == "method")?.Value ?? ""}| {resp?.Data?.ErrorCode ?? ""}: {resp?.Data?.ErrorMessage ?? ""}... Powtarzam zapytanie za {milisecs / 1000} sekund");
-                if (i > attempt) break;
                 await Task.Delay(milisecs);
                 resp = await ExecuteRequestThrotled<T>(client, req);
                 i++;
