@@ -2,6 +2,7 @@ using Bunit;
 using FenteBex.MAUI.Shared.Data;
 using FenteBex.MAUI.Shared.Layout;
 using FenteBex.MAUI.Shared.Pages.Kasa;
+using FenteBex.MAUI.Shared.Pages.Kasa.Kierownik;
 using FenteBex.MAUI.Shared.Services.Pos;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Data.Sqlite;
@@ -66,6 +67,20 @@ public sealed class KasaPageTests : IAsyncLifetime
         Assert.Contains("Ania", kasa.Find("#kasa-cashier").TextContent);
         kasa.FindAll(".k-tile").Single(t => t.TextContent.Contains("Kawa")).Click();
         kasa.WaitForAssertion(() => Assert.Contains("12,50 zł", kasa.Find("#kasa-to-pay").TextContent));
+    }
+
+    [Fact]
+    public async Task Disabled_cashier_stays_listed_so_the_manager_can_turn_the_account_back_on()
+    {
+        var users = _ctx.Services.GetRequiredService<PosUserService>();
+        var manager = (await users.SaveAsync(new PosUserInput { Name = "Szef", Role = PosRole.Manager, Pin = "5555" }, null, default)).Value!;
+        var ania = (await users.SaveAsync(new PosUserInput { Name = "Ania", Pin = "1234" }, PosUserInfo.From(manager), default)).Value!;
+        Assert.Null(await users.SetActiveAsync(ania.Id, false, PosUserInfo.From(manager), default));
+
+        var page = _ctx.Render<ManagerCashiers>();
+
+        page.WaitForAssertion(() => Assert.Contains("wyłączony",
+            page.FindAll(".km-person").Single(p => p.TextContent.Contains("Ania")).TextContent));
     }
 
     [Fact]

@@ -536,9 +536,9 @@ public class ManagerCashiers : ComponentBase, IDisposable
     {
         try
         {
-            // Only active users are listed. HasManager and the "first person" checks depend on
-            // this list.
-            _users = await Users.ListAsync(includeInactive: false, _cts.Token);
+            // Disabled users are listed too, so they can be turned back on. HasManager counts only
+            // active managers; the "first person" checks count everyone, as the service does.
+            _users = await Users.ListAsync(includeInactive: true, _cts.Token);
             await LoadAuditAsync();
         }
         catch (OperationCanceledException) { return; }
