@@ -2,6 +2,7 @@ using Bunit;
 using FenteBex.MAUI.Shared.Data;
 using FenteBex.MAUI.Shared.FiscalHelper;
 using FenteBex.MAUI.Shared.Pages;
+using FenteBex.MAUI.Shared.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -94,5 +95,18 @@ public sealed class PageTests : IClassFixture<WebHost>, IAsyncLifetime
         var receipts = _ctx.Render<Receipts>();
         receipts.WaitForAssertion(() => Assert.Contains("Paragony", receipts.Find("h1").TextContent));
         Assert.NotNull(_ctx.Render<SettingsHistory>().Find(".sv-page"));
+    }
+
+    [Fact]
+    public async Task Restore_dialog_counts_what_the_restore_changes_now()
+    {
+        await _host.SaveSettingsAsync(s => { s.SeriesId = 71; s.ApiLimitPerMinute = 77; });
+        var entry = (await _host.Services.GetRequiredService<SettingsHistoryService>().GetPageAsync(0, 1)).Single();
+        await _host.SaveSettingsAsync(s => s.SeriesId = 72);
+
+        var details = _ctx.Render<SettingsHistoryDetails>(p => p.Add(d => d.Id, entry.Id));
+        details.WaitForElement("button.btn-gradient-success").Click();
+
+        details.WaitForAssertion(() => Assert.Contains("Zmieni się 1 ustawienie", details.Find(".modal-body").TextContent));
     }
 }

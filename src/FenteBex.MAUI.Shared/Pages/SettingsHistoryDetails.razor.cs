@@ -37,6 +37,7 @@ public class SettingsHistoryDetails : ComponentBase, IDisposable
     private SettingsHistoryDetail? detail;
     private bool isRestoring = false;
     private bool showRestoreModal = false;
+    private int restoreChangeCount;
     private bool shouldFocusModal = false;
     private ElementReference modalRef;
 
@@ -334,16 +335,16 @@ public class SettingsHistoryDetails : ComponentBase, IDisposable
             builder.OpenElement(135, "div");
             builder.AddAttribute(136, "class", "modal-body");
             builder.AddMarkupContent(137, "<p>Wszystkie ustawienia aplikacji i drukarki zostaną cofnięte do stanu z tamtej chwili.</p>");
-            // The count line is left out when the entry has no recorded changes. The text about
+            // The count line is left out when the restore would change nothing. The text about
             // what stays unchanged is always shown.
-            if (detail.Changes.Count > 0)
+            if (restoreChangeCount > 0)
             {
                 builder.OpenElement(138, "p");
                 builder.AddContent(139, "Zmieni się ");
                 builder.OpenElement(140, "strong");
-                builder.AddContent(141, SettingsHistoryTexts.SettingCountText(detail.Changes.Count));
+                builder.AddContent(141, SettingsHistoryTexts.SettingCountText(restoreChangeCount));
                 builder.CloseElement();
-                builder.AddContent(142, " — możesz je zobaczyć na liście powyżej.");
+                builder.AddContent(142, ".");
                 builder.CloseElement();
             }
             builder.AddMarkupContent(143, "<p style=\"margin-bottom: 0.35rem;\"><strong>Co zostanie bez zmian:</strong></p>");
@@ -475,8 +476,17 @@ public class SettingsHistoryDetails : ComponentBase, IDisposable
         }
     }
 
-    private void OpenRestoreModal()
+    private async Task OpenRestoreModal()
     {
+        // The count is what the restore would change in the current settings, not the entry's
+        // own list of changes: later saves may have changed other settings since.
+        try
+        {
+            var preview = await _history.BuildRestoreAsync(Id,
+                _settingsResolver.GetFiscalUserSettings(forceReloadFromDatabase: true), _cts.Token);
+            restoreChangeCount = preview?.Changes.Count ?? 0;
+        }
+        catch (OperationCanceledException) { return; }
         showRestoreModal = true;
         shouldFocusModal = true;
     }
