@@ -120,6 +120,16 @@ public sealed class WebHostTests(WebHost host) : IClassFixture<WebHost>
         Assert.Equal("image/jpeg", response.Content.Headers.ContentType?.MediaType);
         Assert.Equal(new byte[] { 0xFF, 0xD8, 0xFF, 0xD9 }, await response.Content.ReadAsByteArrayAsync());
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/kasa/img/{without.Id}")).StatusCode);
+
+        // A picture address on this machine is refused before any connection is made.
+        var local = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        local.Start();
+        try
+        {
+            Assert.False((await images.DownloadAsync($"http://127.0.0.1:{((IPEndPoint)local.LocalEndpoint).Port}/a.jpg", default)).Ok);
+            Assert.False(local.Pending());
+        }
+        finally { local.Stop(); }
     }
 
     [Fact]

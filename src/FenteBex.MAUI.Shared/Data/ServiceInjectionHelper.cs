@@ -297,9 +297,10 @@ public static class ServiceInjectionHelper
         services.AddSingleton<PosCategoryService>();
         services.AddSingleton<PosModifierService>();
         services.AddSingleton(new PosImageOptions());
-        services.AddHttpClient("PosImages", c => c.Timeout = TimeSpan.FromSeconds(30));
+        services.AddHttpClient("PosImages", c => c.Timeout = TimeSpan.FromSeconds(30))
+            .ConfigurePrimaryHttpMessageHandler(() => new SocketsHttpHandler { ConnectCallback = PosImageStore.ConnectPublicAsync });
         // Images are stored under <dataDir>/pos-images and downloaded through the "PosImages"
-        // named client, which has a 30 s timeout.
+        // named client, which has a 30 s timeout and connects only to public addresses.
         services.AddSingleton(sp => new PosImageStore(
             Path.Combine(appDataPath, "pos-images"),
             sp.GetRequiredService<IDbContextFactory<ApplicationDbContext>>(),

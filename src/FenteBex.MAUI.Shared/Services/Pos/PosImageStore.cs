@@ -1,4 +1,6 @@
+using System.Net;
 using System.Net.Http.Headers;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using FenteBex.MAUI.Shared.Data;
 using MidaDex;
@@ -206,6 +208,49 @@ public sealed partial class PosImageStore(string directory, IDbContextFactory<Ap
             log.LogWarning("Kasa|Nie pobrano zdjęcia z {Host}: {Reason}", uri.Host, ex.Message);
             return PosImageResult.Fail("Nie udało się pobrać zdjęcia — sprawdź adres i połączenie z internetem.");
         }
+    }
+
+    /// <summary>
+    /// Connection of the <see cref="HttpClientName"/> client: a picture address (or a redirect)
+    /// that leads to this machine, the local network or a link-local host is refused before any
+    /// request is sent.
+    /// </summary>
+    public static async ValueTask<Stream> ConnectPublicAsync(SocketsHttpConnectionContext context, CancellationToken ct)
+    {
+        var host = context.DnsEndPoint.Host;
+        var addresses = await Dns.GetHostAddressesAsync(host, ct).ConfigureAwait(false);
+        var address = addresses.FirstOrDefault(IsPublic)
+            ?? throw new HttpRequestException($"{host} nie jest adresem publicznym.");
+        var socket = new Socket(SocketType.Stream, ProtocolType.Tcp) { NoDelay = true };
+        try
+        {
+            await socket.ConnectAsync(address, context.DnsEndPoint.Port, ct).ConfigureAwait(false);
+            return new NetworkStream(socket, ownsSocket: true);
+        }
+        catch
+        {
+            socket.Dispose();
+            throw;
+        }
+    }
+
+    private static bool IsPublic(IPAddress address)
+    {
+        if (address.IsIPv4MappedToIPv6) address = address.MapToIPv4();
+        if (IPAddress.IsLoopback(address) || address.IsIPv6LinkLocal || address.IsIPv6SiteLocal || address.IsIPv6UniqueLocal
+            || address.Equals(IPAddress.IPv6Any))
+            return false;
+        if (address.AddressFamily != AddressFamily.InterNetwork) return true;
+        var b = address.GetAddressBytes();
+        return b[0] switch
+        {
+            0 or 10 or 127 => false,
+            100 => b[1] is < 64 or > 127,
+            169 => b[1] != 254,
+            172 => b[1] is < 16 or > 31,
+            192 => b[1] != 168,
+            _ => true
+        };
     }
 
     /// <summary>Deletes a stored picture; returns false (without a throw) if it was already gone.</summary>
